@@ -1,0 +1,7 @@
+namespace EPiServer.ConnectForSharePoint.Rest.Models
+{
+    public class Lockedbyuser
+    {
+        public __Deferred __deferred { get; set; }
+    }
+}
