@@ -3,6 +3,7 @@ using System.Web;
 using EPiServer.ConnectForSharePoint.Configuration;
 using EPiServer.ConnectForSharePoint.Messaging;
 using EPiServer.ConnectForSharePoint.Messaging.Handlers;
+using EPiServer.ConnectForSharePoint.Messaging.InMemory;
 using EPiServer.ConnectForSharePoint.Messaging.Messages;
 using EPiServer.ConnectForSharePoint.Models;
 using EPiServer.Core;
@@ -19,7 +20,7 @@ namespace EPiServer.ConnectForSharePoint
     /// before handlers are attached.
     /// </summary>
     [InitializableModule]
-    [ModuleDependency(typeof(Web.InitializationModule))]
+    [ModuleDependency(typeof(EPiServer.Web.InitializationModule))]
     public class InitializationModule : PackageInitializer, IConfigurableModule
     {
         private MessageHandlerRegistry registry;

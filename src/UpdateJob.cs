@@ -103,8 +103,8 @@ namespace EPiServer.ConnectForSharePoint
 
             // Get Lists
             IListsViewsService listsService = _serviceLocator.GetInstance<IListsViewsService>();
-            IEnumerable<Models.SPList> pagesLibGenericLists = listsService.GetLists((int)SPList.ListType.WebPageLibrary);
-            IEnumerable<Models.SPList> genericLists = listsService.GetLists((int)SPList.ListType.Generic);
+            IEnumerable<Models.SPList> pagesLibGenericLists = listsService.GetLists((int)ListBaseType.DocumentLibrary);
+            IEnumerable<Models.SPList> genericLists = listsService.GetLists((int)ListBaseType.GenericList);
             // Page libraries come first, followed by generic lists.
             IEnumerable<Models.SPList> lists = pagesLibGenericLists.Concat(genericLists);
 

@@ -9,12 +9,6 @@ using HostingEnvironment = System.Web.Hosting.HostingEnvironment;
 
 namespace EPiServer.ConnectForSharePoint.Configuration
 {
-    public enum ThumbnailOptions
-    {
-        GenericThumbnailForAll = 0,
-        OnlySharePointThumbnail = 1,
-        CreateThumbnailForAll = 2
-    }
     /// <summary>
     /// Settings come from ConnectForSharePoint.config in the module's resources, not from the
     /// site's own configuration file.

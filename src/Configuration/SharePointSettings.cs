@@ -48,6 +48,8 @@ namespace EPiServer.ConnectForSharePoint.Configuration
         public string ClientSecret { get; set; }
 
         public string Realm { get; set; }
+
+        public double ExpirationTime => SharePointSection.Instance.ExpirationInMinutes;
         
         public static SharePointSettings Current
         {

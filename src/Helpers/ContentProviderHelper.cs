@@ -1,4 +1,5 @@
 using EPiServer.ConnectForSharePoint.Models.FileTypes;
+using EPiServer.ConnectForSharePoint.Providers;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
 using EPiServer.Web;
@@ -18,6 +19,14 @@ namespace EPiServer.ConnectForSharePoint.Helpers
         /// including instances created earlier.
         /// </summary>
         private static IContentRepository _contentRepository;
+
+        /// <summary>
+        /// The content provider registered under the key "sharepointcontent".
+        /// </summary>
+        public static SharePointMediaProvider SharePointMediaProvider
+        {
+            get { return ServiceLocator.Current.GetInstance<IContentProviderManager>().GetProvider("sharepointcontent") as SharePointMediaProvider; }
+        }
 
         [ExcludeFromCodeCoverage]
         public ContentProviderHelper()

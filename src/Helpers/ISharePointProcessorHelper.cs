@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Models.Metadata;
 using EPiServer.ConnectForSharePoint.Models.ViewModels;
 
 namespace EPiServer.ConnectForSharePoint.Helpers

@@ -47,9 +47,9 @@ namespace EPiServer.ConnectForSharePoint.Helpers
             {
                 return physicalVPPPath;
             }
-            // Forward slashes become backslashes so the result is a Windows path under the
-            // provider's local folder, e.g. "a/b.js" becomes LocalPath + "\a\b.js".
-            physicalVPPPath = string.Format(protectedAddon.LocalPath + "\\{0}", virtualpath).Replace('/', '\\');
+            // Slashes become the platform's separator so the result is a path under the
+            // provider's local folder, e.g. "a/b.js" becomes LocalPath + "\a\b.js" on Windows.
+            physicalVPPPath = string.Format(protectedAddon.LocalPath + "/{0}", virtualpath).Replace('/', System.IO.Path.DirectorySeparatorChar);
             return physicalVPPPath;
         }
 

@@ -92,6 +92,17 @@ namespace EPiServer.ConnectForSharePoint.Helpers
         }
 
         /// <summary>
+        /// Gets the registered services hub.
+        /// </summary>
+        public static IServicesHub SPServicesHub
+        {
+            get
+            {
+                return ServiceLocator.Current.GetInstance<IServicesHub>();
+            }
+        }
+
+        /// <summary>
         /// Check to make sure mappingId is actually Tilda seperated.
         /// If not return null for the GetListAndViewIds method also update the log
         /// </summary>
@@ -139,7 +150,7 @@ namespace EPiServer.ConnectForSharePoint.Helpers
             // Only lists whose base template is a value of SupportedBaseTemplates are kept, and
             // hidden views are dropped. A list with no visible views adds no pairs. The result is
             // lazy and is evaluated again on each enumeration.
-            var data = lists.Where(list => Enum.IsDefined(typeof(SupportedBaseTemplates), list.BaseTemplate))
+            var data = lists.Where(list => Enum.IsDefined(typeof(ConnectForSharePoint.SupportedBaseTemplates), list.BaseTemplate))
                             .SelectMany(spl => spl.Views.Where(view => !view.Hidden)
                             .Select(spv => new KeyValuePair<string, string>(string.Format("{0}~{1}", spl.Id, spv.Id), string.Format("{0} - {1}", spl.Title, spv.Title))));
 
@@ -158,7 +169,7 @@ namespace EPiServer.ConnectForSharePoint.Helpers
 
             // The same template filter as GetListViewPairs, but here a supported list with no
             // visible views still adds an entry with an empty view list.
-            var fullMapping = lists.Where(list => Enum.IsDefined(typeof(SupportedBaseTemplates), list.BaseTemplate));
+            var fullMapping = lists.Where(list => Enum.IsDefined(typeof(ConnectForSharePoint.SupportedBaseTemplates), list.BaseTemplate));
 
             foreach (var map in fullMapping)
             {

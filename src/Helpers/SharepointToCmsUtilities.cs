@@ -65,8 +65,8 @@ namespace EPiServer.ConnectForSharePoint.Helpers
         public IEnumerable<SPList> FindSupportedLists()
         {
             var service = _serviceLocator.GetInstance<IListsViewsService>();
-            var first = service.GetLists(ListTemplateType.MediaLibrary);
-            var second = service.GetLists(ListTemplateType.GenericList);
+            var first = service.GetLists((int)ListBaseType.DocumentLibrary);
+            var second = service.GetLists((int)ListBaseType.GenericList);
             return first.Concat(second);
         }
 
@@ -243,7 +243,7 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                     {
                         emmiter.Emit<SharePointListItemDeleteMessage>(new SPListItem { File = new SPFile { Name = cmsListItem.Name }, ContentLink = cmsListItem.ContentLink, GUID = new Guid(mediaItem.SharePointGUID) });
                     }
-                    else if (mediaItem.Type == SharePointItemType.Document)
+                    else if (mediaItem.Type == SharePointItemType.LibraryItem)
                     {
                         emmiter.Emit<SharePointContentDeleteMessage>(new SPListItem { File = new SPFile { Name = cmsListItem.Name }, ContentLink = cmsListItem.ContentLink, GUID = new Guid(mediaItem.SharePointGUID) });
                     }
@@ -260,7 +260,7 @@ namespace EPiServer.ConnectForSharePoint.Helpers
         {
             // Filters out lists whose BaseTemplate number is not a member of
             // SupportedBaseTemplates.
-            var list = lists.Where(list1 => Enum.IsDefined(typeof(SupportedBaseTemplates), (int)((SupportedBaseTemplates)list1.BaseTemplate)));
+            var list = lists.Where(list1 => Enum.IsDefined(typeof(ConnectForSharePoint.SupportedBaseTemplates), (int)((ConnectForSharePoint.SupportedBaseTemplates)list1.BaseTemplate)));
             var list2 = list.SelectMany(spl => spl.Views.Where(view => !view.Hidden).Select(spv => new KeyValuePair<string, string>(string.Format("{0}~{1}", spl.Id, spv.Id), string.Format("{0} - {1}", spl.Title, spv.Title))));
             return list2;
         }

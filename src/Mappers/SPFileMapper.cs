@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Rest.Models.JsonFile;
+using static EPiServer.ConnectForSharePoint.Rest.Models.JsonFile;
 
 namespace EPiServer.ConnectForSharePoint.Mappers
 {

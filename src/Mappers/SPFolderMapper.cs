@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Rest.Models.JsonFolder;
+using static EPiServer.ConnectForSharePoint.Rest.Models.JsonFolder;
 
 namespace EPiServer.ConnectForSharePoint.Mappers
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Rest.Models.JsonListItem;
+using static EPiServer.ConnectForSharePoint.Rest.Models.JsonListItem;
 
 namespace EPiServer.ConnectForSharePoint.Mappers
 {

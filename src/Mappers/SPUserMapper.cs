@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Rest.Models.JsonUser;
+using static EPiServer.ConnectForSharePoint.Rest.Models.JsonUser;
 
 namespace EPiServer.ConnectForSharePoint.Mappers
 {

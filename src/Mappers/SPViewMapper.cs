@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ConnectForSharePoint.Models;
-using EPiServer.ConnectForSharePoint.Rest.Models.JsonView;
+using static EPiServer.ConnectForSharePoint.Rest.Models.JsonView;
 
 namespace EPiServer.ConnectForSharePoint.Mappers
 {

@@ -1,23 +1,19 @@
 using System.Collections.Generic;
 using EPiServer.Configuration;
-using EPiServer.ConnectForSharePoint.Exceptions;
 using EPiServer.ConnectForSharePoint.Messaging.Messages;
 using EPiServer.ConnectForSharePoint.Models;
 using EPiServer.ConnectForSharePoint.Models.FileTypes;
-using EPiServer.ConnectForSharePoint.SharePointObjects;
 using EPiServer.Data.Dynamic;
 using EPiServer.DataAbstraction;
-using EPiServer.Logging.Compatibility;
 using EPiServer.ServiceLocation;
 using EPiServer.Web;
 
 
 namespace EPiServer.ConnectForSharePoint.Messaging
 {
-	using EPiServer.ConnectForSharePoint.Advanced;
+	using EPiServer.ConnectForSharePoint.Messaging.InMemory;
 	using EPiServer.ConnectForSharePoint.Models.ViewModels;
 	using EPiServer.Core;
-	using EPiServer.Events.Clients;
 
 	/// <summary>
 	/// Handles the communication with the Queue Message Bus.

@@ -282,8 +282,9 @@ namespace EPiServer.ConnectForSharePoint.Messaging
 
             var name = item.File.Name;
 
-            // Unlike AddDocument, the content type is taken straight from the extension resolver.
-            var type = blockCreationRepo.GetFirstMatching(Path.GetExtension(name));
+            // The content type is taken from the extension resolver, generic media when no type
+            // matches the extension.
+            var type = blockCreationRepo.GetFirstMatching(Path.GetExtension(name)) ?? typeof(SharepointGenericMedia);
 
             var block = blockRepo.Load(type);
 

@@ -120,7 +120,7 @@ namespace EPiServer.ConnectForSharePoint.Providers
 
         public ContentReference LookupList(string key)
         {
-            var ids = SharePointHelper.GetListAndViewIds(key);
+            var ids = key.GetListAndViewIds();
             if (ids == null)
                 return ContentReference.EmptyReference;
 

@@ -39,6 +39,23 @@ namespace EPiServer.ConnectForSharePoint.SPServices
         /// <param name="item">The item.</param>
         /// <returns>System.String.</returns>
         string GetListItemJsonData(SPListItem item);
+
+        /// <summary>
+        /// Gets the bytes, or the thumbnail, of the file behind a SharePoint blob id.
+        /// </summary>
+        /// <param name="blobId">The blob id; its container is the guid of the mapped content.</param>
+        /// <param name="isThumbnail">Whether the thumbnail is wanted.</param>
+        /// <returns>The <see cref="Stream"/>; empty when the file cannot be found.</returns>
+        Stream GetFileStream(Uri blobId, bool isThumbnail);
+
+        /// <summary>
+        /// Gets the bytes, or the thumbnail, of a list item's file.
+        /// </summary>
+        /// <param name="listItem">The list item.</param>
+        /// <param name="contentLink">The content the file is mapped to.</param>
+        /// <param name="isThumbnail">Whether the thumbnail is wanted.</param>
+        /// <returns>The <see cref="Stream"/>; empty when the file cannot be found.</returns>
+        Stream GetFileStream(SPListItem listItem, EPiServer.Core.ContentReference contentLink, bool isThumbnail);
         
     }
 }

@@ -548,10 +548,10 @@ namespace EPiServer.ConnectForSharePoint.Web
                 var listsViewsService = ServiceLocator.Current.GetInstance<IListsViewsService>();
 
                 IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> mediaLists =
-                        listsViewsService.GetLists(Convert.ToInt32(SPBaseType.DocumentLibrary));
+                        listsViewsService.GetLists(Convert.ToInt32(ListBaseType.DocumentLibrary));
 
                 IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> assetLists =
-                        listsViewsService.GetLists(Convert.ToInt32(SPBaseType.GenericList));
+                        listsViewsService.GetLists(Convert.ToInt32(ListBaseType.GenericList));
 
                 return mediaLists.Concat(assetLists);
             }
@@ -612,8 +612,8 @@ namespace EPiServer.ConnectForSharePoint.Web
             var endpointContextService = new EndpointContextService { EndpointContext = spRestClient };
             var listsViewsService = new ListsViewsService { EndpointContextService = endpointContextService };
 
-            IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> mediaLists = listsViewsService.GetLists(Convert.ToInt32(SPBaseType.DocumentLibrary));
-            IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> assetLists = listsViewsService.GetLists(Convert.ToInt32(SPBaseType.GenericList));
+            IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> mediaLists = listsViewsService.GetLists(Convert.ToInt32(ListBaseType.DocumentLibrary));
+            IEnumerable<EPiServer.ConnectForSharePoint.Models.SPList> assetLists = listsViewsService.GetLists(Convert.ToInt32(ListBaseType.GenericList));
             return mediaLists.Concat(assetLists);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Security.Principal;
+using EPiServer.ConnectForSharePoint.Messaging.InMemory;
 using EPiServer.ConnectForSharePoint.Messaging.Messages;
 using EPiServer.ConnectForSharePoint.Processor;
 using EPiServer.Core;

@@ -1,6 +1,6 @@
 namespace EPiServer.ConnectForSharePoint.Rest.Models
 {
-    public class Author
+    public class Author : JsonUser.D
     {
         public __Deferred __deferred { get; set; }
     }

@@ -1,9 +1,9 @@
 namespace EPiServer.ConnectForSharePoint.Rest.Models
 {
     /// <summary>
-    /// Deferred link to the file.
+    /// The file, or only a deferred link to it when it was not expanded.
     /// </summary>
-    public class File
+    public class File : JsonFile.D
     {
         public __Deferred __deferred { get; set; }
     }

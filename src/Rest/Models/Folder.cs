@@ -1,9 +1,9 @@
 namespace EPiServer.ConnectForSharePoint.Rest.Models
 {
     /// <summary>
-    /// Deferred link to the folder.
+    /// The folder, or only a deferred link to it when it was not expanded.
     /// </summary>
-    public class Folder
+    public class Folder : JsonFolder.D
     {
         public __Deferred __deferred { get; set; }
     }

@@ -1,6 +1,6 @@
 namespace EPiServer.ConnectForSharePoint.Rest.Models
 {
-    public class Modifiedby
+    public class Modifiedby : JsonUser.D
     {
         public __Deferred __deferred { get; set; }
     }

@@ -1,5 +1,10 @@
+using EPiServer.ConnectForSharePoint.Configuration;
+using EPiServer.ConnectForSharePoint.Helpers;
 using EPiServer.ConnectForSharePoint.Models;
+using EPiServer.ConnectForSharePoint.Providers;
 using EPiServer.ConnectForSharePoint.Rest.Requests;
+using EPiServer.Core;
+using EPiServer.ImageLibrary;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
 using System;
@@ -26,6 +31,203 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
         public Stream GetFileSteam(string relativeUrl)
         {
             return OpenDirectFile(relativeUrl);
+        }
+
+        private static byte[] _defaultThumbnailData;
+
+        /// <summary>
+        /// Loaded once from the module's client resources; stays null while the image file does not
+        /// exist, and that state is retried on each read.
+        /// </summary>
+        private static byte[] DefaultThumbnailData
+        {
+            get
+            {
+                if (_defaultThumbnailData == null)
+                {
+                    lock (_lock)
+                    {
+                        if (_defaultThumbnailData == null)
+                        {
+                            var defaultImagePhysicalPath = ModuleHelper.ToPhysicalVPPClientResource("ClientResources/Images/DefaultThumbnail.png");
+                            if (System.IO.File.Exists(defaultImagePhysicalPath))
+                            {
+                                _defaultThumbnailData = System.IO.File.ReadAllBytes(defaultImagePhysicalPath);
+                            }
+                        }
+                    }
+                }
+                return _defaultThumbnailData;
+            }
+        }
+
+        public Stream GetFileStream(Uri blobId, bool isThumbnail)
+        {
+            var memoryStream = new MemoryStream();
+            try
+            {
+                // The second URI segment, stripped of slashes, is parsed as the mapped content's
+                // GUID. A missing mapping or a malformed identifier gives an empty stream rather
+                // than an exception.
+                var sharePointRepository = ServiceLocator.Current.GetInstance<ISharePointContentMappingRepository>();
+                var mappedIdentity = sharePointRepository.GetIdentity(Guid.Parse(blobId.Segments[1].Replace("/", string.Empty)));
+                if (mappedIdentity == null)
+                {
+                    return memoryStream;
+                }
+
+                // The external identifier must hold exactly three '~'-separated parts: the list
+                // GUID comes first and the item id third.
+                var identiferSegments = mappedIdentity.ExternalIdentifier.Segments[1].Split('~');
+                if (identiferSegments.Count() != 3)
+                {
+                    return memoryStream;
+                }
+
+                var item = _spListsService.GetListItem(new SPList { Id = Guid.Parse(identiferSegments[0]) }, identiferSegments[2]);
+
+                return GetFileStream(item, mappedIdentity.ContentLink, isThumbnail);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error($"GetFileStream - cannot get the file of blob {blobId}.", ex);
+            }
+
+            return memoryStream;
+        }
+
+        /// <summary>
+        /// Reads the stored URL first. If that fails, the item is reloaded to pick up a changed
+        /// URL; when the reload or the second read also fails, the mapping and cache entries for
+        /// the old URL are removed.
+        /// </summary>
+        public Stream GetFileStream(SPListItem listItem, ContentReference contentLink, bool isThumbnail)
+        {
+            if (listItem == null)
+            {
+                return new MemoryStream();
+            }
+
+            var memoryStream = GetBinaryDataFromUrl(listItem.File.ServerRelativeUrl, isThumbnail);
+            if (memoryStream != null)
+            {
+                return memoryStream;
+            }
+
+            // The old URL is kept before reloading, because RemoveFile must clear the entries
+            // cached under it.
+            var url = listItem.File.ServerRelativeUrl;
+            SPListItem reloadedItem;
+            try
+            {
+                reloadedItem = _spListsService.GetListItem(listItem.ParentList, listItem.Id.ToString());
+            }
+            catch (Exception ex)
+            {
+                _logger.Error($"GetFileStream - cannot reload the list item of {url}.", ex);
+                RemoveFile(url, contentLink);
+                return new MemoryStream();
+            }
+
+            if (reloadedItem != null && reloadedItem.File != null)
+            {
+                listItem.File = reloadedItem.File;
+                memoryStream = GetBinaryDataFromUrl(listItem.File.ServerRelativeUrl, isThumbnail);
+                if (memoryStream != null)
+                {
+                    return memoryStream;
+                }
+            }
+
+            RemoveFile(url, contentLink);
+            return new MemoryStream();
+        }
+
+        /// <summary>
+        /// Thumbnail rules: Generic always gives the default image. Otherwise the server's
+        /// thumbnail is tried first; the full file is resized only under CreateThumbnailForAll.
+        /// Null means the file could not be opened.
+        /// </summary>
+        private MemoryStream GetBinaryDataFromUrl(string serverRelativeUrl, bool isThumbnail)
+        {
+            if (!isThumbnail)
+            {
+                return OpenDirectFile(EncodeDataForRESTRequest(serverRelativeUrl));
+            }
+
+            var currentOption = SharePointSettings.Current.ThumbnailOption;
+            if (currentOption == ThumbnailOptions.GenericThumbnailForAll)
+            {
+                return OpenGenericDefaultImage();
+            }
+
+            var sharePointThumbnail = OpenDirectFile(EncodeDataForRESTRequest(GetSharePointThumbnailUrl(serverRelativeUrl)));
+            if (sharePointThumbnail != null)
+            {
+                return MakeThumbnail(sharePointThumbnail, serverRelativeUrl);
+            }
+
+            if (currentOption != ThumbnailOptions.OnlySharePointThumbnail)
+            {
+                return MakeThumbnail(OpenDirectFile(EncodeDataForRESTRequest(serverRelativeUrl)), serverRelativeUrl);
+            }
+
+            return OpenGenericDefaultImage();
+        }
+
+        private MemoryStream OpenGenericDefaultImage()
+        {
+            return new MemoryStream(DefaultThumbnailData);
+        }
+
+        /// <summary>
+        /// Drops the content's mapping, and the cached children of the file's folder and the
+        /// file's cache entry, so the file is looked up again.
+        /// </summary>
+        private void RemoveFile(string serverRelativeUrl, ContentReference contentLink)
+        {
+            ServiceLocator.Current.GetInstance<ISharePointContentMappingRepository>().Delete(contentLink);
+            var contentCache = ServiceLocator.Current.GetInstance<ISharePointContentCacheProvider>();
+            // Parent folder URL: for example, "/lib/a/b.png" gives "/lib/a". This throws when the
+            // URL contains no '/'.
+            var parentUrl = serverRelativeUrl.Remove(serverRelativeUrl.LastIndexOf('/'));
+            if (contentCache.Folders != null && contentCache.Folders.Count > 0)
+            {
+                foreach (var kv in contentCache.Folders)
+                {
+                    // Only cached folders whose URL equals the parent URL, ignoring case, have
+                    // their children cache and file entry cleared.
+                    var matches = kv.Value.Where(f => f.ListItem != null && f.ListItem.Folder != null && f.ListItem.Folder.ServerRelativeUrl.Equals(parentUrl, StringComparison.InvariantCultureIgnoreCase));
+
+                    foreach (var item in matches)
+                    {
+                        CacheManager.Remove(DataFactoryCache.ChildrenCacheKey(item.ContentLink));
+                        contentCache.RemoveFileFromCache(item.ContentLink, serverRelativeUrl);
+                    }
+                }
+            }
+
+            // Remove page cache
+            CacheManager.Remove(DataFactoryCache.PageCommonCacheKey(contentLink));
+        }
+
+        /// <summary>
+        /// Scales the image to a 48 by 48 area with the image service; null when there is no image.
+        /// </summary>
+        private MemoryStream MakeThumbnail(Stream reader, string itemFileName)
+        {
+            if (reader == null)
+            {
+                return null;
+            }
+
+            byte[] data = new byte[reader.Length];
+            reader.Read(data, 0, (int)reader.Length);
+
+            IEnumerable<ImageOperation> operations = new List<ImageOperation> { new ImageOperation(ImageEditorCommand.ThumbnailByArea, 48, 48) };
+            var client = new ImageServiceClient("ImageServiceClientEndPoint");
+            var content = client.RenderImage(data, operations, System.Web.MimeMapping.GetMimeMapping(itemFileName), 1.0f, 50);
+            return new MemoryStream(content);
         }
 
         /// <summary>

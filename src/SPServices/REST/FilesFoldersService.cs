@@ -2,7 +2,6 @@ using EPiServer.ConnectForSharePoint.Mappers;
 using EPiServer.ConnectForSharePoint.Models;
 using EPiServer.ConnectForSharePoint.Rest.Requests;
 using EPiServer.ConnectForSharePoint.Rest.Models;
-using EPiServer.ConnectForSharePoint.Utils;
 using System.Collections.Generic;
 using System.Linq;
 using EPiServer.Logging;

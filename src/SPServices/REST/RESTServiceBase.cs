@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using EPiServer.ConnectForSharePoint.Authentication;
 using EPiServer.Logging;
@@ -65,6 +66,22 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
         public virtual string SendRequest(Rest.Requests.IRestRequest requestInfo, string requestBody, NameValueCollection headers)
         {
             return SendRequest(requestInfo, requestBody, headers, false);
+        }
+
+        /// <summary>
+        /// Sends without headers; isPostRequest adds the form digest to a POST.
+        /// </summary>
+        public virtual string SendRequest(Rest.Requests.IRestRequest requestInfo, string body = null, bool isPostRequest = false)
+        {
+            return SendRequest(requestInfo, body, null, isPostRequest);
+        }
+
+        /// <summary>
+        /// Sends without body, headers or digest, with the retries below.
+        /// </summary>
+        public virtual string SendRequestWithRetry(Rest.Requests.IRestRequest requestInfo)
+        {
+            return SendRequestWithRetry(requestInfo, null, null);
         }
 
         /// <summary>
@@ -177,6 +194,18 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
             return this.EndpointContextService.EndpointContext.GetResponseStream(requestInfo, requestBody, headers);
         }
 
+        /// <summary>
+        /// Appends the query parameters, escaped, to the request's query and sends it without body
+        /// or headers.
+        /// </summary>
+        public virtual Stream GetResponseStream(Rest.Requests.IRestRequest requestInfo, NameValueCollection queryParameters)
+        {
+            var url = requestInfo.EncodedUrl;
+            var query = string.Join("&", queryParameters.AllKeys.Select(key => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(queryParameters[key])));
+            var request = new Rest.Requests.RestJsonRequest(string.Concat(url, url.Contains("?") ? "&" : "?", query), requestInfo.RequestMethod);
+            return GetResponseStream(request, null, null);
+        }
+
         public virtual TResult Deserialize<TResult>(string responseString)
         {
             return this.EndpointContextService.EndpointContext.Deserialize<TResult>(responseString);
@@ -227,7 +256,7 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
             return inputData.Replace("'", "%27");
         }
 
-        private Models.ContextWebInformation GetContextWebInformation()
+        private Rest.Models.ContextWebInformation GetContextWebInformation()
         {
             var restInfo = new Rest.Requests.RestJsonRequest("/_api/contextinfo", "POST", null);
             // The flag stays false here. Passing true would make SendRequest call GetDigestValue
@@ -244,7 +273,7 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
             if (webInfoResponse != null && webInfoResponse.d.GetContextWebInformation != null)
             {
                 var contextInfo = webInfoResponse.d.GetContextWebInformation;
-                return new Models.ContextWebInformation
+                return new Rest.Models.ContextWebInformation
                 {
                     FormDigestTimeoutSeconds = contextInfo.FormDigestTimeoutSeconds,
                     FormDigestValue = contextInfo.FormDigestValue,
