@@ -1,3 +1,5 @@
+using System.Configuration;
+using System.Reflection;
 using System.Security.Principal;
 using EPiServer.Framework.Initialization;
 using EPiServer.Security;
@@ -19,11 +21,24 @@ namespace EPiServer.ConnectForSharePoint.Tests
             {
                 if (_engine == null)
                 {
+                    KeepAppConfig();
                     _engine = InitializationEngine.Start();
                 }
                 PrincipalInfo.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("admin"), new[] { "Administrators", "CmsAdmins" });
                 return _engine;
             }
+        }
+
+        /// <summary>
+        /// Mono's System.Web, on its first use, puts the web configuration in place of the process's one; outside a
+        /// web application that reads only machine.config, so the tests' App.config settings would be lost.
+        /// </summary>
+        private static void KeepAppConfig()
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var appConfig = configSystem.GetValue(null);
+            var hosted = System.Web.Hosting.HostingEnvironment.IsHosted;
+            configSystem.SetValue(null, appConfig);
         }
     }
 }

@@ -287,7 +287,9 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                         {"resource", SPResource}
                     };
 
-                    var requestUrl = string.Format("https://accounts.accesscontrol.windows.net/{0}/tokens/OAuth/2", spSettings.Realm);
+                    // The appSetting, when set, points the token request at another address (for example a
+                    // test site on this machine); it takes the realm as {0} too.
+                    var requestUrl = string.Format(System.Configuration.ConfigurationManager.AppSettings["EPiServer:Sharepoint:TokenUrl"] ?? "https://accounts.accesscontrol.windows.net/{0}/tokens/OAuth/2", spSettings.Realm);
 
                     wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
 
