@@ -87,7 +87,7 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                 fd = fd.GetFolder(folder.ContentLink.ID);
                 if (fd.RefId == -1)
                 {
-                    emmiter.Emit<SharePointFolderDeleteMessage>(new SPListItem() { entryPointId = folderContentReference.ID, Folder = new SPFolder() { Name = folder.Name } });
+                    emmiter.Emit<SharePointFolderDeleteMessage>(new SPListItem() { entryPointId = folderContentReference.ID, ContentLink = folder.ContentLink, Folder = new SPFolder() { Name = folder.Name } });
                 }
             }
         }

@@ -230,6 +230,12 @@ namespace EPiServer.ConnectForSharePoint.Messaging
                 repo.Delete(new ContentReference(frd.RefId), true);
                 FolderData.Delete(frd);
             }
+            else if (item.ContentLink != null)
+            {
+                // A folder a user added in the CMS has no mapping; the message names it by its link.
+                _logger.Debug("- Deleting user added folder : " + item.Folder.Name);
+                repo.Delete(item.ContentLink, true);
+            }
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 // Stand-in for the CMS host's framework (EPiServer.Framework.*), written from the add-on's calls: initialization
-// modules and the engine that starts the host, blobs that keep their bytes in memory, cache policies, media
+// modules and the engine that starts the host (with the content and blob providers the site's configuration names
+// and the protected add-on modules folder), blobs that keep their bytes in memory, cache policies, media
 // descriptors, argument validation and the package initializer.
 using System;
 using System.Collections.Generic;
@@ -34,15 +35,19 @@ namespace EPiServer.Framework.Initialization
     using EPiServer.DataAbstraction;
     using EPiServer.Data.Dynamic;
     using EPiServer.Framework.Blobs;
+    using EPiServer.Framework.Configuration;
     using EPiServer.Framework.Localization;
     using EPiServer.Packaging;
     using EPiServer.Scheduler;
     using EPiServer.Search;
     using EPiServer.ServiceLocation;
+    using EPiServer.Shell;
     using EPiServer.Shell.Modules;
     using EPiServer.Validation;
     using EPiServer.Web;
+    using EPiServer.Web.Hosting;
     using EPiServer.Web.Mvc;
+    using System.Configuration;
     using EPiServer.Web.Routing;
 
     /// <summary>
@@ -112,6 +117,10 @@ namespace EPiServer.Framework.Initialization
 
             var localization = (LocalizationService)Services.GetInstance(typeof(LocalizationService));
             foreach (var folder in LanguageFolders.DefaultIfEmpty(DefaultLanguageFolder())) if (folder != null) localization.AddFolder(folder);
+            var modulesFolder = DefaultFolder("modules/_protected");
+            if (modulesFolder != null) VirtualPathHandler.Register("ProtectedAddons", new VirtualPathNonUnifiedProvider(Paths.ProtectedRootPath, modulesFolder));
+            var providers = ConfigurationManager.GetSection(ProvidersSection.SectionName) as ProvidersSection;
+            if (providers != null) providers.ApplyTo(this);
 
             _modules.AddRange(OrderModules(_assemblies.SelectMany(LoadableTypes)
                 .Where(t => t.IsClass && !t.IsAbstract && typeof(IInitializableModule).IsAssignableFrom(t) && t.IsDefined(typeof(InitializableModuleAttribute), false))));
@@ -172,9 +181,15 @@ namespace EPiServer.Framework.Initialization
 
         static string DefaultLanguageFolder()
         {
+            return DefaultFolder("lang");
+        }
+
+        /// <summary>The site's folder "~/{path}" when hosted, else {path} beside the binaries; null when it does not exist.</summary>
+        static string DefaultFolder(string path)
+        {
             var candidates = new List<string>();
-            if (System.Web.Hosting.HostingEnvironment.IsHosted) candidates.Add(System.Web.Hosting.HostingEnvironment.MapPath("~/lang"));
-            candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lang"));
+            if (System.Web.Hosting.HostingEnvironment.IsHosted) candidates.Add(System.Web.Hosting.HostingEnvironment.MapPath("~/" + path));
+            candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
             return candidates.FirstOrDefault(Directory.Exists);
         }
 
@@ -223,6 +238,52 @@ namespace EPiServer.Framework.Initialization
         {
             try { return assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); }
+        }
+    }
+}
+
+namespace EPiServer.Framework.Configuration
+{
+    using System.Configuration;
+    using System.Xml;
+    using EPiServer.Core;
+    using EPiServer.Framework.Initialization;
+
+    /// <summary>
+    /// The site's providers, as its configuration file (Web.config, or App.config outside a web site) names them:
+    /// <code>
+    /// &lt;section name="episerver.providers" type="EPiServer.Framework.Configuration.ProvidersSection, EPiServer" /&gt;
+    /// &lt;episerver.providers&gt;
+    ///   &lt;contentProviders&gt;&lt;add name="key" type="Type, Assembly" entryPoint="42" /&gt;&lt;/contentProviders&gt;
+    ///   &lt;blobProviders&gt;&lt;add name="host" type="Type, Assembly" /&gt;&lt;/blobProviders&gt;
+    /// &lt;/episerver.providers&gt;
+    /// </code>
+    /// A content provider without entryPoint serves only the references that carry its name.
+    /// </summary>
+    public class ProvidersSection : IConfigurationSectionHandler
+    {
+        public const string SectionName = "episerver.providers";
+
+        readonly List<XmlElement> _contentProviders = new List<XmlElement>();
+        readonly List<XmlElement> _blobProviders = new List<XmlElement>();
+
+        public object Create(object parent, object configContext, XmlNode section)
+        {
+            var result = new ProvidersSection();
+            result._contentProviders.AddRange(section.SelectNodes("contentProviders/add").OfType<XmlElement>());
+            result._blobProviders.AddRange(section.SelectNodes("blobProviders/add").OfType<XmlElement>());
+            return result;
+        }
+
+        /// <summary>Hands the providers to the engine, which builds them when the host's web module starts.</summary>
+        public void ApplyTo(InitializationEngine engine)
+        {
+            foreach (var add in _contentProviders)
+            {
+                var entryPoint = add.HasAttribute("entryPoint") ? ContentReference.Parse(add.GetAttribute("entryPoint")) : null;
+                engine.AddContentProvider(add.GetAttribute("name"), Type.GetType(add.GetAttribute("type"), true), entryPoint == null ? (Func<ContentReference>)null : () => entryPoint);
+            }
+            foreach (var add in _blobProviders) engine.AddBlobProvider(add.GetAttribute("name"), Type.GetType(add.GetAttribute("type"), true));
         }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the CMS host's web layer (EPiServer.Web.*), written from the add-on's calls: the site definition,
 // the host's web initialization module, URLs of content, virtual path providers, and MVC block/partial controllers
-// with a renderer that picks the controller for a content item by its model type.
+// with a renderer that picks the controller for a content item by its model type and a view engine that compiles the
+// Razor views it names (System.Web.Razor + CodeDom, so views render with or without ASP.NET hosting); a module that
+// answers a media item's URL with its bytes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +37,7 @@ namespace EPiServer.Web
             var map = ServiceLocator.Current.GetInstance<IContentProviderManager>().ProviderMap;
             foreach (var setting in context.ContentProviderSettings)
                 map.AddProvider(setting.Item1, (ContentProvider)Activator.CreateInstance(setting.Item2, setting.Item1), setting.Item3);
+            if (!ViewEngines.Engines.OfType<Mvc.RazorTemplateViewEngine>().Any()) ViewEngines.Engines.Insert(0, new Mvc.RazorTemplateViewEngine());
         }
 
         public void Uninitialize(InitializationEngine context) { }
@@ -146,11 +149,30 @@ namespace EPiServer.Web.Routing
             return current;
         }
     }
+
+    /// <summary>Answers a request for a media item's URL (as UrlResolver.GetUrl gives it) with the item's bytes.</summary>
+    public class MediaRoutingModule : System.Web.IHttpModule
+    {
+        public void Init(System.Web.HttpApplication application)
+        {
+            application.PostAuthorizeRequest += (sender, e) =>
+            {
+                var context = application.Context;
+                var media = ServiceLocator.Current.GetInstance<UrlResolver>().Route(context.Request.AppRelativeCurrentExecutionFilePath.Substring(1)) as MediaData;
+                if (media == null || media.BinaryData == null) return;
+                context.Response.ContentType = System.Web.MimeMapping.GetMimeMapping(media.Name);
+                using (var stream = media.BinaryData.OpenRead()) stream.CopyTo(context.Response.OutputStream);
+                application.CompleteRequest();
+            };
+        }
+
+        public void Dispose() { }
+    }
 }
 
 namespace EPiServer.Web.Hosting
 {
-    /// <summary>Named virtual path providers of the host; registering one also hands it to ASP.NET when hosted.</summary>
+    /// <summary>Named virtual path providers of the host; registering one also hands it to ASP.NET.</summary>
     public static class VirtualPathHandler
     {
         static readonly Dictionary<string, VirtualPathProvider> Providers = new Dictionary<string, VirtualPathProvider>(StringComparer.OrdinalIgnoreCase);
@@ -159,6 +181,17 @@ namespace EPiServer.Web.Hosting
         {
             lock (Providers) Providers[name] = provider;
             if (HostingEnvironment.IsHosted) HostingEnvironment.RegisterVirtualPathProvider(provider);
+            else UseOutsideHosting(provider);
+        }
+
+        /// <summary>
+        /// Outside a web site (tests, console) System.Web keeps no provider and refuses to register one, so the host puts
+        /// it in HostingEnvironment's provider field itself; HostingEnvironment.VirtualPathProvider then answers with it.
+        /// </summary>
+        static void UseOutsideHosting(VirtualPathProvider provider)
+        {
+            var field = typeof(HostingEnvironment).GetFields(BindingFlags.Static | BindingFlags.NonPublic).FirstOrDefault(f => f.FieldType == typeof(VirtualPathProvider));
+            if (field != null) field.SetValue(null, provider);
         }
 
         public static VirtualPathProvider GetProvider(string name)
@@ -271,6 +304,85 @@ namespace EPiServer.Web.Mvc
             Controller controller;
             var result = GetResult(content, context, out controller);
             if (result != null) result.ExecuteResult(controller.ControllerContext);
+        }
+    }
+
+    /// <summary>
+    /// Finds a view by the path a controller names ("~/Views/..."): in the site (when hosted), or beside the binaries
+    /// (the add-on ships its views there, also in a web site's bin folder).
+    /// </summary>
+    public class RazorTemplateViewEngine : IViewEngine
+    {
+        public ViewEngineResult FindPartialView(ControllerContext controllerContext, string partialViewName, bool useCache)
+        {
+            return Find(partialViewName);
+        }
+
+        public ViewEngineResult FindView(ControllerContext controllerContext, string viewName, string masterName, bool useCache)
+        {
+            return Find(viewName);
+        }
+
+        public void ReleaseView(ControllerContext controllerContext, IView view) { }
+
+        ViewEngineResult Find(string viewPath)
+        {
+            var relative = (viewPath ?? string.Empty).TrimStart('~').TrimStart('/');
+            var candidates = new List<string>();
+            if (HostingEnvironment.IsHosted) candidates.Add(HostingEnvironment.MapPath("~/" + relative));
+            candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relative));
+            if (!string.IsNullOrEmpty(AppDomain.CurrentDomain.RelativeSearchPath)) candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.RelativeSearchPath, relative));
+            var file = candidates.FirstOrDefault(File.Exists);
+            return file != null ? new ViewEngineResult(new RazorTemplateView(viewPath, File.ReadAllText(file)), this) : new ViewEngineResult(candidates);
+        }
+    }
+
+    /// <summary>A Razor view (@model, WebViewPage) compiled from its text with System.Web.Razor and the C# CodeDom provider.</summary>
+    public class RazorTemplateView : IView
+    {
+        static readonly Dictionary<string, Type> Compiled = new Dictionary<string, Type>();
+
+        public RazorTemplateView(string viewPath, string source)
+        {
+            ViewPath = viewPath;
+            Source = source;
+        }
+
+        public string ViewPath { get; private set; }
+        public string Source { get; private set; }
+
+        public void Render(ViewContext viewContext, TextWriter writer)
+        {
+            var page = (WebViewPage)Activator.CreateInstance(PageType());
+            page.VirtualPath = ViewPath;
+            page.ViewContext = viewContext;
+            page.ViewData = viewContext.ViewData;
+            page.InitHelpers();
+            page.ExecutePageHierarchy(new System.Web.WebPages.WebPageContext(viewContext.HttpContext, null, viewContext.ViewData.Model), writer, null);
+        }
+
+        Type PageType()
+        {
+            lock (Compiled)
+            {
+                Type type;
+                if (Compiled.TryGetValue(ViewPath + "\n" + Source, out type)) return type;
+                var host = new System.Web.Mvc.Razor.MvcWebPageRazorHost(ViewPath, ViewPath);
+                host.NamespaceImports.Remove("System.Web.Helpers");   // not in Mono's framework
+                host.NamespaceImports.Add("System.Web.Mvc");
+                host.NamespaceImports.Add("System.Web.Mvc.Html");
+                System.Web.Razor.GeneratorResults generated;
+                using (var reader = new StringReader(Source)) generated = new System.Web.Razor.RazorTemplateEngine(host).GenerateCode(reader);
+                if (!generated.Success) throw new InvalidOperationException(ViewPath + ": " + string.Join("; ", generated.ParserErrors.Select(e => e.ToString())));
+                var parameters = new System.CodeDom.Compiler.CompilerParameters { GenerateInMemory = true };
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location)).GroupBy(a => a.GetName().Name).Select(g => g.First()))
+                    parameters.ReferencedAssemblies.Add(assembly.Location);
+                var results = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromDom(parameters, generated.GeneratedCode);
+                if (results.Errors.HasErrors) throw new InvalidOperationException(ViewPath + ": " + string.Join("; ", results.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString())));
+                type = results.CompiledAssembly.GetTypes().First(t => typeof(WebViewPage).IsAssignableFrom(t));
+                Compiled[ViewPath + "\n" + Source] = type;
+                return type;
+            }
         }
     }
 }
