@@ -10,6 +10,8 @@
 <%@ Import Namespace="EPiServer.Scheduler" %>
 <%@ Import Namespace="EPiServer.ServiceLocation" %>
 <%@ Import Namespace="EPiServer.Web" %>
+<%@ Import Namespace="EPiServer.Web.Mvc" %>
+<%@ Import Namespace="System.Web.Mvc" %>
 <script runat="server">
     // The example host's page: the admin plug-ins of the started add-ons, the scheduled jobs (run by name)
     // and the content below the global assets root.
@@ -49,10 +51,25 @@
         var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
         foreach (var content in repository.GetChildren<IContent>(parent))
         {
-            Response.Write(string.Format("<tr><td>{0}</td><td style=\"padding-left: {1}em\">{2}</td><td>{3}</td><td>{4}</td></tr>\n",
-                content.ContentLink.ID, depth * 2 + 0.5, Server.HtmlEncode(content.Name), content.GetType().Name, Bytes(content as MediaData)));
+            Response.Write(string.Format("<tr><td>{0}</td><td style=\"padding-left: {1}em\">{2}</td><td>{3}</td><td>{4}</td><td>{5}</td></tr>\n",
+                content.ContentLink.ID, depth * 2 + 0.5, Server.HtmlEncode(content.Name), content.GetType().Name, Bytes(content as MediaData),
+                content is ContentFolder ? string.Empty : "<a href=\"?render=" + content.ContentLink.ID + "\">render</a>"));
             WriteContent(content.ContentLink, depth + 1);
         }
+    }
+
+    // Renders a content item as a page that shows it would: through the controller of its model type and its view.
+    void WriteRendered()
+    {
+        int id;
+        if (!int.TryParse(Request.QueryString["render"], out id))
+        {
+            return;
+        }
+        var content = ServiceLocator.Current.GetInstance<IContentRepository>().Get<IContent>(new ContentReference(id));
+        Response.Write("<h2>" + Server.HtmlEncode(content.Name) + " rendered</h2>\n<div id=\"rendered\">");
+        ServiceLocator.Current.GetInstance<ContentRenderer>().Render(new ControllerContext { HttpContext = new HttpContextWrapper(Context) }, content);
+        Response.Write("</div>\n");
     }
 
     string Bytes(MediaData media)
@@ -102,9 +119,11 @@
     </asp:Repeater>
     <p id="jobResult"><asp:Literal ID="JobResult" runat="server" /></p>
 
+    <% WriteRendered(); %>
+
     <h2>Content below the global assets root</h2>
     <table id="content">
-        <tr><th>ID</th><th>Name</th><th>Type</th><th>Bytes</th></tr>
+        <tr><th>ID</th><th>Name</th><th>Type</th><th>Bytes</th><th></th></tr>
         <% WriteContent(SiteDefinition.Current.GlobalAssetsRoot, 0); %>
     </table>
 </form>

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Caching;
+using System.Threading;
 
 namespace EPiServer.ConnectForSharePoint.Providers
 {
@@ -463,18 +464,29 @@ namespace EPiServer.ConnectForSharePoint.Providers
             if (arguments.RemovedReason == CacheEntryRemovedReason.Expired
                 && ContentReference.TryParse(arguments.Key, out contentLink))
             {
-                lock (_lockObject)
+                // Mono's cache calls this while it holds its own lock, and BuildMapping writes to the cache
+                // while it holds _lockObject; so the refresh runs on a worker thread, and
+                // GetFilesAndFoldersBelongToContent caches the refreshed entry in place of the expired one.
+                ThreadPool.QueueUserWorkItem(state =>
                 {
-                    Dictionary<string, List<IModelWrapper>> fileDictionary, folderDictionary;
-                    // ignoreCache is true because the entry being refreshed is still readable
-                    // while the update callback runs. Reading it would return the stale mapping.
-                    GetFilesAndFoldersBelongToContent(contentLink, out fileDictionary, out folderDictionary, true);
-                    arguments.UpdatedCacheItem = new CacheItem(arguments.Key, new DataMapping(fileDictionary, folderDictionary));
-                    arguments.UpdatedCacheItemPolicy = GetAbsExpireUpdateCallbackPolicy();
-                    // The shared mapping is updated together with the refreshed entry, so Files
-                    // and Folders reflect the new server state.
-                    AddToMapping(fileDictionary, folderDictionary);
-                }
+                    try
+                    {
+                        lock (_lockObject)
+                        {
+                            Dictionary<string, List<IModelWrapper>> fileDictionary, folderDictionary;
+                            // ignoreCache is true because the entry being refreshed may still be readable
+                            // while the update runs. Reading it would return the stale mapping.
+                            GetFilesAndFoldersBelongToContent(contentLink, out fileDictionary, out folderDictionary, true);
+                            // The shared mapping is updated together with the refreshed entry, so Files
+                            // and Folders reflect the new server state.
+                            AddToMapping(fileDictionary, folderDictionary);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error("Error while refreshing the mapping of key = '{0}': {1}", arguments.Key, ex);
+                    }
+                });
             }
             _logger.Debug("CacheEntryUpdate done key = '{0}' at '{1}'.", arguments.Key, DateTime.Now);
         }
