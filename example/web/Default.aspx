@@ -53,7 +53,7 @@
         {
             Response.Write(string.Format("<tr><td>{0}</td><td style=\"padding-left: {1}em\">{2}</td><td>{3}</td><td>{4}</td><td>{5}</td></tr>\n",
                 content.ContentLink.ID, depth * 2 + 0.5, Server.HtmlEncode(content.Name), content.GetType().Name, Bytes(content as MediaData),
-                content is ContentFolder ? string.Empty : "<a href=\"?render=" + content.ContentLink.ID + "\">render</a>"));
+                content is ContentFolder ? string.Empty : "<a href=\"?render=" + Server.UrlEncode(content.ContentLink.ToString()) + "\">render</a>"));
             WriteContent(content.ContentLink, depth + 1);
         }
     }
@@ -61,12 +61,12 @@
     // Renders a content item as a page that shows it would: through the controller of its model type and its view.
     void WriteRendered()
     {
-        int id;
-        if (!int.TryParse(Request.QueryString["render"], out id))
+        ContentReference link;
+        if (!ContentReference.TryParse(Request.QueryString["render"], out link))
         {
             return;
         }
-        var content = ServiceLocator.Current.GetInstance<IContentRepository>().Get<IContent>(new ContentReference(id));
+        var content = ServiceLocator.Current.GetInstance<IContentRepository>().Get<IContent>(link);
         Response.Write("<h2>" + Server.HtmlEncode(content.Name) + " rendered</h2>\n<div id=\"rendered\">");
         ServiceLocator.Current.GetInstance<ContentRenderer>().Render(new ControllerContext { HttpContext = new HttpContextWrapper(Context) }, content);
         Response.Write("</div>\n");
