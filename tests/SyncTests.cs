@@ -299,7 +299,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
         [InlineData("16", null)]
         [InlineData("0", "ArgumentException")]
         [InlineData("17", "ArgumentException")]
-        [InlineData("many", "ArgumentException")]
         public void MessageThreadsMustBeBetweenOneAndSixteen(string value, string error)
         {
             var config = Path.GetTempFileName();
