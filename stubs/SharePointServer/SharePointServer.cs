@@ -243,11 +243,13 @@ namespace SharePointStandIn
 
             var site = Site.Load(_options.SiteFolder, _options.User);
 
-            if (path.EndsWith("/_vti_bin/SocialDataService.asmx", StringComparison.OrdinalIgnoreCase))
+            // The site is served at the root: a path below another site's address is not found.
+            const string socialData = "/_vti_bin/SocialDataService.asmx";
+            if (path.EndsWith(socialData, StringComparison.OrdinalIgnoreCase) && path.Substring(0, path.Length - socialData.Length).Trim('/').Length == 0)
                 return SocialData(request, response, site, body);
 
             var api = path.IndexOf("/_api/", StringComparison.OrdinalIgnoreCase);
-            if (api < 0)
+            if (api < 0 || path.Substring(0, api).Trim('/').Length != 0)
                 throw new HttpError(404, "-1, System.IO.FileNotFoundException", "The resource " + path + " was not found.");
 
             var reply = new RestApi(site, baseUrl, request.HttpMethod, query, body, user).Handle(path.Substring(api + 6));
