@@ -9,7 +9,6 @@ using EPiServer.ConnectForSharePoint.Processor;
 using EPiServer.ConnectForSharePoint.SPServices.REST;
 using EPiServer.ConnectForSharePoint.Web;
 using EPiServer.Core;
-using EPiServer.DataAccess;
 using EPiServer.ServiceLocation;
 using Xunit;
 
@@ -21,26 +20,16 @@ namespace EPiServer.ConnectForSharePoint.Tests
     /// </summary>
     public class AdminPageTests
     {
-        private readonly IContentRepository _repo;
-
         public AdminPageTests()
         {
             Host.Start();
-            _repo = ServiceLocator.Current.GetInstance<IContentRepository>();
-        }
-
-        private ContentReference NewFolder(ContentReference parent, string name)
-        {
-            var folder = _repo.GetDefault<ContentFolder>(parent);
-            folder.Name = name;
-            return _repo.Save(folder, SaveAction.Publish);
         }
 
         [Fact]
         public void EntryPointFolderNameIsThePathBelowTheGlobalAssetsRootWithTheNewFolder()
         {
-            var media = NewFolder(ContentReference.GlobalBlockFolder, "Media");
-            var team = NewFolder(media, "Team");
+            var media = Host.NewFolder(ContentReference.GlobalBlockFolder, "Media");
+            var team = Host.NewFolder(media, "Team");
 
             Assert.Equal("SysGlobalAssets", SharePointConfiguration.GetEntryPointFolderName(ContentReference.GlobalBlockFolder.ID.ToString()));
             Assert.Equal("SysGlobalAssets/Media", SharePointConfiguration.GetEntryPointFolderName(media.ID.ToString()));
@@ -61,7 +50,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
                 var settings = site.Use();
                 var list = new ListsViewsService().GetLists((int)ListBaseType.DocumentLibrary).Single();
                 settings.ListIds = list.Id + "~" + list.Views.First().Id;
-                settings.EntryPoint = NewFolder(ContentReference.GlobalBlockFolder, "Queue " + Guid.NewGuid().ToString("N"));
+                settings.EntryPoint = Host.NewFolder(ContentReference.GlobalBlockFolder, "Queue " + Guid.NewGuid().ToString("N"));
 
                 var silent = new TcpListener(IPAddress.Loopback, 0);
                 silent.Start();

@@ -1,8 +1,11 @@
 using System.Configuration;
 using System.Reflection;
 using System.Security.Principal;
+using EPiServer.Core;
+using EPiServer.DataAccess;
 using EPiServer.Framework.Initialization;
 using EPiServer.Security;
+using EPiServer.ServiceLocation;
 
 namespace EPiServer.ConnectForSharePoint.Tests
 {
@@ -27,6 +30,15 @@ namespace EPiServer.ConnectForSharePoint.Tests
                 PrincipalInfo.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("admin"), new[] { "Administrators", "CmsAdmins" });
                 return _engine;
             }
+        }
+
+        /// <summary>A published content folder below the parent, as an editor makes one.</summary>
+        public static ContentReference NewFolder(ContentReference parent, string name)
+        {
+            var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
+            var folder = repository.GetDefault<ContentFolder>(parent);
+            folder.Name = name;
+            return repository.Save(folder, SaveAction.Publish, AccessLevel.FullAccess);
         }
 
         /// <summary>

@@ -40,9 +40,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
             _settings = _site.Use();
             if (_entryPoint == null)
             {
-                var folder = _repository.GetDefault<ContentFolder>(ContentReference.GlobalBlockFolder);
-                folder.Name = "SharePoint live";
-                _entryPoint = _repository.Save(folder, SaveAction.Publish);
+                _entryPoint = Host.NewFolder(ContentReference.GlobalBlockFolder, "SharePoint live");
             }
             _settings.EntryPoint = _entryPoint;
             var docs = new ListsViewsService().GetLists((int)ListBaseType.DocumentLibrary).Single();

@@ -42,20 +42,20 @@ namespace EPiServer.ConnectForSharePoint.Tests
                 .Write("Contacts.json", @"[{""Title"":""Ann"",""Phone"":""555"",""Home"":{""Url"":""http://ann.example/"",""Description"":""Ann's page""}}]")
                 .Write("_site.json", @"{""Lists"":{""Contacts"":{""Fields"":{""Phone"":""Phone number"",""Home"":""Home page""}}}}");
             var settings = Site.Use();
-            EntryPoint = Folder(ContentReference.GlobalBlockFolder, "SharePoint " + Guid.NewGuid().ToString("N"));
+            EntryPoint = Host.NewFolder(ContentReference.GlobalBlockFolder, "SharePoint " + Guid.NewGuid().ToString("N"));
             settings.EntryPoint = EntryPoint;
             settings.Save();
 
-            Library = Folder(EntryPoint, "Docs - All Documents");
+            Library = Host.NewFolder(EntryPoint, "Docs - All Documents");
             Image = Media<SharepointImageFile>(Library, "a.png", Encoding.ASCII.GetBytes("\x89PNG picture"));
             Video = Media<SharepointVideoFile>(Library, "clip.mp4", Encoding.ASCII.GetBytes("video"));
             Draft = Media<SharepointGenericMedia>(Library, "draft.txt", Encoding.ASCII.GetBytes("draft"), SaveAction.Save);
-            Document = Media<SharepointGenericMedia>(Folder(Library, "Sub"), "report.pdf", Encoding.ASCII.GetBytes("pdf"));
+            Document = Media<SharepointGenericMedia>(Host.NewFolder(Library, "Sub"), "report.pdf", Encoding.ASCII.GetBytes("pdf"));
 
             var list = new ListsViewsService().GetLists((int)ListBaseType.GenericList).Single(l => l.Title == "Contacts");
             var item = new ListsViewsService().GetItems(list, list.Views.First(), list.RootFolder).Single();
             item.ParentList = list;
-            var block = Repo.GetDefault<SharePointBlockData>(Folder(EntryPoint, "Contacts - All Items"), Type<SharePointBlockData>());
+            var block = Repo.GetDefault<SharePointBlockData>(Host.NewFolder(EntryPoint, "Contacts - All Items"), Type<SharePointBlockData>());
             ((IContent)block).Name = item.DisplayName;
             block.Json = new SharePointProcessorHelper().GetRawListItemData(item);
             block.ListID = list.Id.ToString();
@@ -65,13 +65,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
         private static int Type<T>()
         {
             return ServiceLocator.Current.GetInstance<IContentTypeRepository>().Load(typeof(T)).ID;
-        }
-
-        public ContentReference Folder(ContentReference parent, string name)
-        {
-            var folder = Repo.GetDefault<ContentFolder>(parent);
-            folder.Name = name;
-            return Repo.Save(folder, SaveAction.Publish, AccessLevel.FullAccess);
         }
 
         private ContentReference Media<T>(ContentReference parent, string name, byte[] bytes, SaveAction action = SaveAction.Publish) where T : MediaData

@@ -14,7 +14,6 @@ using EPiServer.ConnectForSharePoint.Models.FileTypes;
 using EPiServer.ConnectForSharePoint.Processor;
 using EPiServer.ConnectForSharePoint.SPServices.REST;
 using EPiServer.Core;
-using EPiServer.DataAccess;
 using EPiServer.Scheduler;
 using EPiServer.ServiceLocation;
 using Xunit;
@@ -44,7 +43,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
                 .Write("News.json", News(@"{""Title"":""Two"",""Modified"":""2020-01-02T00:00:00Z""},{""Title"":""Three"",""Modified"":""2020-01-03T00:00:00Z""}"))
                 .Write("_site.json", @"{""Lists"":{""News"":{""Views"":[{""Title"":""All Items"",""RowLimit"":2}]}}}");
             _settings = _site.Use();
-            _entryPoint = NewFolder(ContentReference.GlobalBlockFolder, "Sync " + Guid.NewGuid().ToString("N"));
+            _entryPoint = Host.NewFolder(ContentReference.GlobalBlockFolder, "Sync " + Guid.NewGuid().ToString("N"));
             var service = new ListsViewsService();
             _settings.ListIds = string.Join(";", service.GetLists(1).Concat(service.GetLists(0)).Select(l => l.Id + "~" + l.Views.First().Id));
             _settings.EntryPoint = _entryPoint;
@@ -60,13 +59,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
         private static string News(string rest)
         {
             return @"[{""Title"":""One"",""Body"":""First"",""Modified"":""2020-01-01T00:00:00Z""}," + rest + "]";
-        }
-
-        private ContentReference NewFolder(ContentReference parent, string name)
-        {
-            var folder = _repo.GetDefault<ContentFolder>(parent);
-            folder.Name = name;
-            return _repo.Save(folder, SaveAction.Publish);
         }
 
         private static ScheduledJob Job
@@ -153,7 +145,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
             Directory.Delete(Path.Combine(_site.Folder, "Docs/Old"), true);
             _site.Write("News.json", News(@"{""Title"":""Two edited"",""ID"":2,""Modified"":""2020-02-02T00:00:00Z""}"));
             var pdf = Find<SharepointGenericMedia>("c.pdf").ContentLink;
-            var mine = NewFolder(Find<ContentFolder>("Docs - All Documents").ContentLink, "Mine");
+            var mine = Host.NewFolder(Find<ContentFolder>("Docs - All Documents").ContentLink, "Mine");
 
             Sync("Docs - All Documents ContentFolder\n a.png SharepointImageFile png-2\n clip.mp4 SharepointVideoFile video\n" +
                  " Sub ContentFolder\n  b.txt SharepointGenericMedia hello\n  c.pdf SharepointGenericMedia pdf\n  Deep ContentFolder\n" +
@@ -243,7 +235,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
         {
             var utilities = new SharepointToCmsUtilities(ServiceLocator.Current);
             var emitter = new Emitter();
-            var kept = new FolderData(NewFolder(_entryPoint, "Kept").ID, Guid.NewGuid(), DateTime.Now, DateTime.Now);
+            var kept = new FolderData(Host.NewFolder(_entryPoint, "Kept").ID, Guid.NewGuid(), DateTime.Now, DateTime.Now);
             var stale = new FolderData(987654, Guid.NewGuid(), DateTime.Now, DateTime.Now);
             kept.Save();
             stale.Save();
@@ -272,8 +264,8 @@ namespace EPiServer.ConnectForSharePoint.Tests
             Assert.Equal(new[] { goneDoc, goneItem }, emitter.Emitted.Select(m => m.Item.GUID));
             Assert.Equal(new[] { 902, 903 }, emitter.Emitted.Select(m => m.Item.ContentLink.ID));
 
-            var mapped = NewFolder(_entryPoint, "Mapped");
-            var added = NewFolder(_entryPoint, "Added");
+            var mapped = Host.NewFolder(_entryPoint, "Mapped");
+            var added = Host.NewFolder(_entryPoint, "Added");
             new FolderData(mapped.ID, Guid.NewGuid(), DateTime.Now, DateTime.Now).Save();
             emitter.Emitted.Clear();
 
