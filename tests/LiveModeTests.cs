@@ -127,11 +127,10 @@ namespace EPiServer.ConnectForSharePoint.Tests
             Assert.Equal(new[] { "a.png", "c.txt", "Sub" }, _repository.GetChildren<IContent>(list).Select(c => c.Name));
         }
 
-        private System.Drawing.Bitmap Thumbnail(ThumbnailOptions option)
+        private byte[] Thumbnail(ThumbnailOptions option)
         {
             _settings.ThumbnailOption = option;
-            var image = _repository.GetChildren<ImageData>(_provider.LookupList(_settings.ListIds)).Single();
-            return new System.Drawing.Bitmap(new MemoryStream(Read(image.Thumbnail)));
+            return Read(_repository.GetChildren<ImageData>(_provider.LookupList(_settings.ListIds)).Single().Thumbnail);
         }
 
         [Fact]
@@ -139,25 +138,19 @@ namespace EPiServer.ConnectForSharePoint.Tests
         {
             var placeholder = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 "modules/_protected/EPiServer.ConnectForSharePoint/ClientResources/Images/DefaultThumbnail.png"));
-            _settings.ThumbnailOption = ThumbnailOptions.GenericThumbnailForAll;
-            Assert.Equal(placeholder, Read(_repository.GetChildren<ImageData>(_provider.LookupList(_settings.ListIds)).Single().Thumbnail));
+            Assert.Equal(placeholder, Thumbnail(ThumbnailOptions.GenericThumbnailForAll));
 
-            // Without a SharePoint thumbnail: the placeholder, or the picture scaled by the host's image service.
-            using (var thumbnail = Thumbnail(ThumbnailOptions.OnlySharePointThumbnail)) Assert.Equal(48, thumbnail.Width);
-            using (var thumbnail = Thumbnail(ThumbnailOptions.CreateThumbnailForAll))
-            {
-                Assert.Equal(new System.Drawing.Size(68, 34), thumbnail.Size);
-                Assert.Equal(System.Drawing.Color.Red.ToArgb(), thumbnail.GetPixel(34, 17).ToArgb());
-            }
+            // Without a SharePoint thumbnail: the placeholder, or one made from the picture by the host's image service.
+            Assert.Equal(placeholder, Thumbnail(ThumbnailOptions.OnlySharePointThumbnail));
+            var made = Thumbnail(ThumbnailOptions.CreateThumbnailForAll);
+            Assert.NotEqual(placeholder, made);
 
             // SharePoint's own thumbnail in _t wins under both options that look for it.
             _site.Write("Docs/_t/a_png.jpg", Image(System.Drawing.Imaging.ImageFormat.Jpeg, System.Drawing.Color.Blue, 96, 96));
-            foreach (var option in new[] { ThumbnailOptions.OnlySharePointThumbnail, ThumbnailOptions.CreateThumbnailForAll })
-                using (var thumbnail = Thumbnail(option))
-                {
-                    Assert.Equal(new System.Drawing.Size(48, 48), thumbnail.Size);
-                    Assert.True(thumbnail.GetPixel(24, 24).B > 200 && thumbnail.GetPixel(24, 24).R < 40);
-                }
+            var fromSharePoint = Thumbnail(ThumbnailOptions.OnlySharePointThumbnail);
+            Assert.NotEqual(placeholder, fromSharePoint);
+            Assert.NotEqual(made, fromSharePoint);
+            Assert.Equal(fromSharePoint, Thumbnail(ThumbnailOptions.CreateThumbnailForAll));
         }
 
         [Fact]

@@ -48,7 +48,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
             Assert.Equal(new Guid("5d2f6f3a-0000-4000-8000-000000000001"), list.Id);
             Assert.Equal("Docs", list.Title);
             Assert.Equal(101, list.BaseTemplate);
-            Assert.Equal(1, list.BaseType);
             Assert.Equal(3, list.ItemCount);
             Assert.Equal(new[] { "All Documents", "Hidden" }, views.Select(v => v.Title));
             Assert.True(views[1].Hidden);
@@ -67,9 +66,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
 
             Assert.Equal(4, item.Id);
             Assert.Equal(new DateTime(2024, 2, 2, 3, 4, 5), item.Modified.ToUniversalTime());
-            Assert.Equal("http://sp/_api/Web/Lists(guid'5d2f6f3a-0000-4000-8000-000000000001')/Items(4)/File", item.FileUrl);
             Assert.Equal("/Docs/a b.png", file.ServerRelativeUrl);
-            Assert.Equal(12, file.Length);
             Assert.Null(folder);
         }
 

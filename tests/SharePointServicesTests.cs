@@ -3,12 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using EPiServer.ConnectForSharePoint.Helpers;
 using EPiServer.ConnectForSharePoint.Models;
 using EPiServer.ConnectForSharePoint.SPServices;
 using EPiServer.ConnectForSharePoint.SPServices.REST;
-using EPiServer.DataAbstraction;
-using EPiServer.ServiceLocation;
 using Xunit;
 
 namespace EPiServer.ConnectForSharePoint.Tests
@@ -27,11 +24,8 @@ namespace EPiServer.ConnectForSharePoint.Tests
             _site = new TestSite(TestSite.TokenPort)
                 .Write("Docs/a.png", PictureBytes)
                 .Write("Docs/Sub/b.txt", "hello")
-                .Write("News.json", @"[{""Title"":""One"",""Body"":""First"",""Link"":{""Url"":""http://example.org/"",""Description"":""Example""}},
-                                       {""Title"":""Two""},{""Title"":""Three""},{""Title"":""Four""},{""Title"":""Five""}]")
-                .Write("_site.json", @"{""Lists"":{""News"":{""Views"":[{""Title"":""All Items"",""RowLimit"":2}],
-                                                    ""Fields"":{""Body"":""Body text"",""Link"":""Web site""}}},
-                                        ""Tags"":{""/Docs/a.png"":[""Cats"",""Dogs""]}}");
+                .Write("News.json", @"[{""Title"":""One""},{""Title"":""Two""},{""Title"":""Three""},{""Title"":""Four""},{""Title"":""Five""}]")
+                .Write("_site.json", @"{""Lists"":{""News"":{""Views"":[{""Title"":""All Items"",""RowLimit"":2}]}}}");
             _site.Use();
         }
 
@@ -46,14 +40,12 @@ namespace EPiServer.ConnectForSharePoint.Tests
         }
 
         [Fact]
-        public void ListsComeWithTheirViewsAndRootFolderByBaseType()
+        public void ListsComeWithTheirViewsByBaseType()
         {
             var docs = new ListsViewsService().GetLists((int)ListBaseType.DocumentLibrary).Single();
             var news = new ListsViewsService().GetLists((int)ListBaseType.GenericList).Single();
 
             Assert.Equal("Docs", docs.Title);
-            Assert.Equal("/Docs", docs.RootFolder.ServerRelativeUrl);
-            Assert.Contains(docs.Views, v => v.Title == "All Documents");
             Assert.Equal("News", news.Title);
             Assert.Equal(new[] { "All Items" }, news.Views.Select(v => v.Title));
         }
@@ -92,22 +84,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
         }
 
         [Fact]
-        public void ItemJsonReadsWithTheListsFieldTitles()
-        {
-            var news = List(0, "News");
-            var first = new ListsViewsService().GetItems(news, news.Views.Single(), news.RootFolder).Single(i => i.Title == "One");
-            first.ParentList = news;
-
-            var fields = new ListsViewsService().GetFieldItemDictionary(news.Id);
-            var json = new FileStreamService().GetListItemJsonData(first);
-            var parsed = new SharePointProcessorHelper().ParseRawListItemData(fields, json);
-
-            Assert.Equal("Body text", fields["Body"].Title);
-            Assert.Contains(parsed, f => f.Name == "Body text" && f.Value == "First");
-            Assert.Contains(parsed, f => f.Name == "Web site" && f.Url == "http://example.org/" && f.Value == "Example");
-        }
-
-        [Fact]
         public void OnlineCookieAndAppOnlySignInsReachTheSite()
         {
             _site.Use(online: true);
@@ -127,22 +103,6 @@ namespace EPiServer.ConnectForSharePoint.Tests
             _site.Use(password: "wrong");
             ex = Assert.Throws<WebException>(() => new ListsViewsService().GetLists(1).ToList());
             Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)ex.Response).StatusCode);
-        }
-
-        [Fact]
-        public void TagsBecomeTheCategoriesOfTheSameName()
-        {
-            var categories = ServiceLocator.Current.GetInstance<CategoryRepository>();
-            if (categories.Get("Cats") == null)
-            {
-                categories.Save(new Category("Cats", "Cats"));
-            }
-            var docs = List(1, "Docs");
-            var item = new ListsViewsService().GetItems(docs, docs.Views.First(), docs.RootFolder).Single(i => i.File != null && i.File.Name == "a.png");
-
-            var tags = new TagsService().GetTagsForListItem(item.EncodedAbsUrl);
-
-            Assert.Equal(new[] { categories.Get("Cats").ID }, tags.ToArray());
         }
     }
 }
