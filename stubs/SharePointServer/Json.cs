@@ -1,7 +1,7 @@
 // Stand-in for a SharePoint site, written from the add-on's calls: the odata=verbose reply shape.
 // One object comes as {"d":{...}}, a collection as {"d":{"results":[...]}}; every entity carries
-// "__metadata" {id, uri, type}; a navigation property is {"__deferred":{"uri":...}} unless $expand
-// names it; $select keeps only the properties named ("File/Name" selects inside an expanded File).
+// "__metadata" {id, uri, type}; a navigation property comes only when $expand names it; $select
+// keeps only the properties named ("File/Name" selects inside an expanded File).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -70,7 +70,7 @@ namespace SharePointStandIn
     {
         private readonly Shape _shape;
 
-        public Entity(Shape shape, string baseUrl, string id, string type, string etag = null)
+        public Entity(Shape shape, string baseUrl, string id, string type)
         {
             _shape = shape ?? Shape.All;
             var metadata = new JObject();
@@ -79,8 +79,6 @@ namespace SharePointStandIn
                 metadata["id"] = id;
                 metadata["uri"] = baseUrl + "/_api/" + Json.Escape(id);
             }
-            if (etag != null)
-                metadata["etag"] = etag;
             metadata["type"] = type;
             Value["__metadata"] = metadata;
         }
@@ -108,13 +106,11 @@ namespace SharePointStandIn
             return this;
         }
 
-        /// <summary>A navigation property: expanded when $expand names it, else a deferred link.</summary>
-        public Entity Nav(string name, string uri, Func<Shape, JToken> expand = null)
+        /// <summary>A navigation property, there when $expand names it.</summary>
+        public Entity Nav(string name, Func<Shape, JToken> expand)
         {
-            if (expand != null && _shape.Expand.TryGetValue(name, out var sub))
+            if (_shape.Expand.TryGetValue(name, out var sub))
                 Value[name] = expand(sub) ?? JValue.CreateNull();
-            else if (Selected(name))
-                Value[name] = new JObject { ["__deferred"] = new JObject { ["uri"] = uri } };
             return this;
         }
     }

@@ -2,7 +2,7 @@
 // SharePointHelper.GetCredentialCache gives the add-on's requests NTLM credentials. Mono's HttpListener
 // does no NTLM itself (with AuthenticationSchemes.Ntlm it lets every request through without a
 // handshake), so the site answers the three-message NTLM handshake here and checks the client's
-// response against the configured password: NTLMv1, NTLM2 session response and NTLMv2.
+// response against the configured password: the NTLM2 session response, which Mono's client sends.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,7 +148,7 @@ namespace SharePointStandIn
 
             foreach (var candidate in candidates)
             {
-                if (ResponseMatches(candidate.Value.Challenge, lm, nt, user, domain, password ?? string.Empty))
+                if (ResponseMatches(candidate.Value.Challenge, lm, nt, password ?? string.Empty))
                 {
                     lock (_lock)
                     {
@@ -179,46 +179,17 @@ namespace SharePointStandIn
             return configuredDomain == null || domain.Length == 0 || string.Equals(configuredDomain, domain, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool ResponseMatches(byte[] challenge, byte[] lm, byte[] nt, string user, string domain, string password)
+        /// <summary>NTLM2 session response: the LM field carries the client challenge.</summary>
+        private static bool ResponseMatches(byte[] challenge, byte[] lm, byte[] nt, string password)
         {
-            var ntHash = Md4.Hash(Encoding.Unicode.GetBytes(password));
-
-            if (nt.Length == 24)
-            {
-                // NTLMv1: DES of the server challenge under the NT hash.
-                if (DesLong(ntHash, challenge).SequenceEqual(nt))
-                    return true;
-                // NTLM2 session response: the LM field carries the client challenge.
-                if (lm.Length == 24)
-                {
-                    using (var md5 = MD5.Create())
-                    {
-                        var sessionHash = md5.ComputeHash(challenge.Concat(lm.Take(8)).ToArray()).Take(8).ToArray();
-                        if (DesLong(ntHash, sessionHash).SequenceEqual(nt))
-                            return true;
-                    }
-                }
+            if (nt.Length != 24 || lm.Length != 24)
                 return false;
-            }
-
-            if (nt.Length > 24)
+            var ntHash = Md4.Hash(Encoding.Unicode.GetBytes(password));
+            using (var md5 = MD5.Create())
             {
-                // NTLMv2: HMAC-MD5 over the challenge and the client's blob, keyed by the v2 hash of
-                // user and domain (clients differ in the case they give the domain).
-                var proof = nt.Take(16).ToArray();
-                var blob = nt.Skip(16).ToArray();
-                foreach (var d in new[] { domain, domain.ToUpperInvariant(), string.Empty }.Distinct())
-                {
-                    byte[] v2Hash;
-                    using (var hmac = new HMACMD5(ntHash))
-                        v2Hash = hmac.ComputeHash(Encoding.Unicode.GetBytes(user.ToUpperInvariant() + d));
-                    using (var hmac = new HMACMD5(v2Hash))
-                        if (hmac.ComputeHash(challenge.Concat(blob).ToArray()).SequenceEqual(proof))
-                            return true;
-                }
+                var sessionHash = md5.ComputeHash(challenge.Concat(lm.Take(8)).ToArray()).Take(8).ToArray();
+                return DesLong(ntHash, sessionHash).SequenceEqual(nt);
             }
-
-            return false;
         }
 
         /// <summary>DESL: the 16-byte key split into three 7-byte DES keys, each encrypting the data.</summary>

@@ -237,9 +237,8 @@ namespace SharePointStandIn
             if (tokenPath.Success)
                 return IssueToken(request, response, tokenPath.Groups[1].Value, body);
 
-            var user = Authenticate(request, response, out int refused);
-            if (user == null)
-                return refused;
+            if (Authenticate(request, response) == null)
+                return 401;
 
             var site = Site.Load(_options.SiteFolder, _options.User);
 
@@ -252,7 +251,7 @@ namespace SharePointStandIn
             if (api < 0 || path.Substring(0, api).Trim('/').Length != 0)
                 throw new HttpError(404, "-1, System.IO.FileNotFoundException", "The resource " + path + " was not found.");
 
-            var reply = new RestApi(site, baseUrl, request.HttpMethod, query, body, user).Handle(path.Substring(api + 6));
+            var reply = new RestApi(site, baseUrl, request.HttpMethod, query, body).Handle(path.Substring(api + 6));
             if (reply.Bytes != null)
             {
                 response.StatusCode = reply.Status;
@@ -271,9 +270,8 @@ namespace SharePointStandIn
         /// The user a request signs in as, or null after writing a 401: a bearer token when it sends
         /// one, else the sign-in cookie when it sends that, else NTLM.
         /// </summary>
-        private string Authenticate(HttpListenerRequest request, HttpListenerResponse response, out int status)
+        private string Authenticate(HttpListenerRequest request, HttpListenerResponse response)
         {
-            status = 401;
             var authorization = request.Headers["Authorization"] ?? string.Empty;
 
             if (authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
@@ -296,15 +294,14 @@ namespace SharePointStandIn
                 return null;
             }
 
-            var scheme = authorization.Split(' ')[0];
-            if (scheme.Equals("NTLM", StringComparison.OrdinalIgnoreCase) || scheme.Equals("Negotiate", StringComparison.OrdinalIgnoreCase))
+            if (authorization.StartsWith("NTLM ", StringComparison.OrdinalIgnoreCase))
             {
-                var outcome = _ntlm.Handle(request.RemoteEndPoint?.ToString() ?? string.Empty, authorization.Substring(scheme.Length).Trim(), _options.User, _options.Password);
+                var outcome = _ntlm.Handle(request.RemoteEndPoint?.ToString() ?? string.Empty, authorization.Substring(5).Trim(), _options.User, _options.Password);
                 if (outcome.Authenticated)
                     return outcome.User;
                 if (outcome.Challenge != null)
                 {
-                    response.AddHeader("WWW-Authenticate", scheme + outcome.Challenge.Substring(4));
+                    response.AddHeader("WWW-Authenticate", outcome.Challenge);
                     WriteText(response, 401, "text/html", "401 UNAUTHORIZED");
                     return null;
                 }
@@ -468,7 +465,7 @@ namespace SharePointStandIn
             var soap = envelope.Name.Namespace;
             var operation = envelope.Elements(soap + "Body").Elements().FirstOrDefault();
             if (operation == null || operation.Name.LocalName != "GetTagTermsOnUrl")
-                return SoapFault(response, soap, "Server did not recognize the value of HTTP Header SOAPAction or the operation " + operation?.Name.LocalName + ".");
+                throw new HttpError(400, "-1, System.NotSupportedException", "Only GetTagTermsOnUrl is served.");
 
             var service = operation.Name.Namespace;
             var url = operation.Elements().FirstOrDefault(e => e.Name.LocalName == "url")?.Value ?? string.Empty;
@@ -495,26 +492,8 @@ namespace SharePointStandIn
                     new XElement(soap + "Body",
                         new XElement(service + "GetTagTermsOnUrlResponse",
                             new XElement(service + "GetTagTermsOnUrlResult", terms)))));
-            WriteText(response, 200, SoapContentType(soap), Declared(reply));
+            WriteText(response, 200, "text/xml; charset=utf-8", Declared(reply));
             return 200;
-        }
-
-        private static int SoapFault(HttpListenerResponse response, XNamespace soap, string message)
-        {
-            var fault = new XDocument(new XDeclaration("1.0", "utf-8", null),
-                new XElement(soap + "Envelope",
-                    new XAttribute(XNamespace.Xmlns + "soap", soap.NamespaceName),
-                    new XElement(soap + "Body",
-                        new XElement(soap + "Fault",
-                            new XElement("faultcode", "soap:Client"),
-                            new XElement("faultstring", message)))));
-            WriteText(response, 500, SoapContentType(soap), Declared(fault));
-            return 500;
-        }
-
-        private static string SoapContentType(XNamespace soap)
-        {
-            return soap.NamespaceName == "http://www.w3.org/2003/05/soap-envelope" ? "application/soap+xml; charset=utf-8" : "text/xml; charset=utf-8";
         }
 
         private static string Declared(XDocument document)

@@ -27,7 +27,6 @@ namespace SharePointStandIn
         public string DefaultAuthor { get; private set; }
         public List<SiteList> Lists { get; } = new List<SiteList>();
         public Dictionary<string, List<string>> Tags { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        public DateTime Created { get; private set; }
 
         /// <summary>Reads the site as the folder holds it now.</summary>
         public static Site Load(string folder, string configuredUser)
@@ -40,7 +39,6 @@ namespace SharePointStandIn
             var metadata = ReadJson(Path.Combine(site.Folder, MetadataFileName)) as JObject ?? new JObject();
             site.Seed = (string)metadata["SiteId"] ?? dir.Name;
             site.DefaultAuthor = (string)metadata["Author"] ?? UserTitle(configuredUser);
-            site.Created = Earliest(dir);
 
             var listSettings = metadata["Lists"] as JObject ?? new JObject();
             var itemSettings = metadata["Items"] as JObject ?? new JObject();
@@ -183,7 +181,6 @@ namespace SharePointStandIn
             BaseType = isLibrary ? 1 : 0;
             BaseTemplate = (int?)_settings["BaseTemplate"] ?? (isLibrary ? 101 : 100);
             Hidden = (bool?)_settings["Hidden"] ?? false;
-            Description = (string)_settings["Description"] ?? string.Empty;
             RootUrl = isLibrary ? "/" + name : "/Lists/" + name;
             EntityTypeName = XmlName(name) + (isLibrary ? string.Empty : "List");
         }
@@ -196,7 +193,6 @@ namespace SharePointStandIn
         public int BaseType { get; }
         public int BaseTemplate { get; }
         public bool Hidden { get; }
-        public string Description { get; }
         public string RootUrl { get; }
         public string EntityTypeName { get; }
         public string DiskPath { get; set; }
@@ -232,7 +228,6 @@ namespace SharePointStandIn
                 }
                 item.Id = stored.Value;
                 item.Guid = Site.MakeGuid(Site.Seed, "item", Name, item.Id);
-                item.UniqueId = Site.MakeGuid(Site.Seed, item.IsFolder ? "folder" : "file", Name, item.Id);
             }
 
             Items.AddRange(found.OrderBy(i => i.Id));
@@ -256,7 +251,6 @@ namespace SharePointStandIn
                     DiskPath = entry.FullName,
                     Created = Site.Earliest(entry),
                     Modified = Site.Trim(entry.LastWriteTimeUtc),
-                    Length = entry is FileInfo file ? file.Length : 0,
                     Author = Site.DefaultAuthor,
                     Editor = Site.DefaultAuthor
                 };
@@ -288,7 +282,6 @@ namespace SharePointStandIn
                     Editor = Site.DefaultAuthor
                 };
                 item.Guid = Guid.TryParse((string)entry["GUID"], out var guid) ? guid : Site.MakeGuid(Site.Seed, "item", Name, id);
-                item.UniqueId = item.Guid;
                 item.ApplySettings(entry);
                 item.ApplySettings(itemSettings[item.Url] as JObject);
                 Items.Add(item);
@@ -301,42 +294,30 @@ namespace SharePointStandIn
             var views = _settings["Views"] as JArray;
             if (views == null || views.Count == 0)
                 views = new JArray(new JObject { ["Title"] = IsLibrary ? "All Documents" : "All Items" });
-            bool first = true;
             foreach (var view in views.OfType<JObject>())
-            {
-                Views.Add(new SiteView(this, view, first));
-                first = false;
-            }
+                Views.Add(new SiteView(this, view));
 
-            foreach (var field in SiteField.BaseFields(this))
-                Fields.Add(field);
+            Fields.AddRange(SiteField.BaseFields(this));
 
             var titles = _settings["Fields"] as JObject ?? new JObject();
             foreach (var name in Items.SelectMany(i => i.Custom.Properties().Select(p => p.Name)).Concat(titles.Properties().Select(p => p.Name)).Distinct())
             {
                 if (Fields.Any(f => f.InternalName.Equals(name, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                var sample = Items.Select(i => i.Custom[name]).FirstOrDefault(v => v != null && v.Type != JTokenType.Null);
-                Fields.Add(SiteField.Custom(this, name, titles[name], sample, Items.Select(i => i.Custom[name])));
+                Fields.Add(SiteField.Custom(this, name, titles[name]));
             }
         }
 
         /// <summary>
         /// Items of the folder at <paramref name="folderUrl"/> as a CAML scope takes them: direct
-        /// children by default, files only, all files below (Recursive) or everything below (RecursiveAll).
+        /// children by default, everything below with RecursiveAll.
         /// </summary>
-        public IEnumerable<SiteItem> ItemsInScope(string folderUrl, string scope)
+        public IEnumerable<SiteItem> ItemsInScope(string folderUrl, bool recursiveAll)
         {
             folderUrl = Site.NormalizeUrl(folderUrl);
-            bool Below(SiteItem i) => i.Url.StartsWith(folderUrl + "/", StringComparison.OrdinalIgnoreCase);
-            bool Direct(SiteItem i) => string.Equals(i.ParentUrl, folderUrl, StringComparison.OrdinalIgnoreCase);
-            switch ((scope ?? string.Empty).ToLowerInvariant())
-            {
-                case "recursive": return Items.Where(i => !i.IsFolder && Below(i));
-                case "recursiveall": return Items.Where(Below);
-                case "filesonly": return Items.Where(i => !i.IsFolder && Direct(i));
-                default: return Items.Where(Direct);
-            }
+            if (recursiveAll)
+                return Items.Where(i => i.Url.StartsWith(folderUrl + "/", StringComparison.OrdinalIgnoreCase));
+            return Items.Where(i => string.Equals(i.ParentUrl, folderUrl, StringComparison.OrdinalIgnoreCase));
         }
 
         internal static string XmlName(string name)
@@ -368,14 +349,12 @@ namespace SharePointStandIn
         public SiteList List { get; }
         public int Id { get; set; }
         public Guid Guid { get; set; }
-        public Guid UniqueId { get; set; }
         public bool IsFolder { get; set; }
         public string Name { get; set; }
         /// <summary>Server-relative URL (FileRef).</summary>
         public string Url { get; set; }
         public string ParentUrl { get; set; }
         public string DiskPath { get; set; }
-        public long Length { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
         public string Title { get; set; }
@@ -385,8 +364,6 @@ namespace SharePointStandIn
         public JObject Custom { get; } = new JObject();
 
         public bool IsFile => List.IsLibrary && !IsFolder;
-
-        public string ContentTypeId => IsFolder ? "0x0120" + Hex(List.Id) : List.IsLibrary ? "0x0101" + Hex(List.Id) : "0x0100" + Hex(List.Id);
 
         public void ApplySettings(JObject settings)
         {
@@ -410,119 +387,35 @@ namespace SharePointStandIn
             }
         }
 
-        /// <summary>A field's value as CAML compares it, by internal name.</summary>
-        public string FieldText(string name)
-        {
-            switch (name.ToLowerInvariant())
-            {
-                case "id": return Id.ToString();
-                case "title": return Title;
-                case "guid": return "{" + Guid.ToString().ToUpperInvariant() + "}";
-                case "uniqueid": return "{" + UniqueId.ToString().ToUpperInvariant() + "}";
-                case "created": return Json.Date(Created);
-                case "modified": return Json.Date(Modified);
-                case "fileleafref": case "linkfilename": case "linkfilenamenomenu": return Name;
-                case "fileref": return Url;
-                case "filedirref": return ParentUrl;
-                case "fsobjtype": return IsFolder ? "1" : "0";
-                case "contenttypeid": return ContentTypeId;
-                case "contenttype": return IsFolder ? "Folder" : List.IsLibrary ? "Document" : "Item";
-                case "author": return Author;
-                case "editor": return Editor;
-                case "file_x0020_size": return IsFile ? Length.ToString() : null;
-            }
-            var value = Custom.Properties().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
-            if (value == null || value.Type == JTokenType.Null)
-                return null;
-            if (value.Type == JTokenType.Boolean)
-                return (bool)value ? "1" : "0";
-            if (value is JObject obj)
-                return (string)(obj["Url"] ?? obj["Description"] ?? obj["Title"]);
-            if (value is JArray array)
-                return string.Join(";#", array.Select(v => (string)v));
-            return (string)value;
-        }
-
         private static DateTime ParseDate(JToken value, DateTime fallback)
         {
             return DateTime.TryParse((string)value, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed)
                 ? DateTime.SpecifyKind(parsed, DateTimeKind.Utc) : fallback;
         }
-
-        private static string Hex(Guid id)
-        {
-            return "00" + id.ToString("N").ToUpperInvariant();
-        }
     }
 
     internal sealed class SiteView
     {
-        public SiteView(SiteList list, JObject settings, bool first)
+        public SiteView(SiteList list, JObject settings)
         {
             List = list;
             Title = (string)settings["Title"] ?? "View";
             Id = Guid.TryParse((string)settings["Id"], out var id) ? id : Site.MakeGuid(list.Site.Seed, "view", list.Name, Title);
             Hidden = (bool?)settings["Hidden"] ?? false;
-            DefaultView = (bool?)settings["Default"] ?? first;
             RowLimit = (int?)settings["RowLimit"] ?? 30;
-            Scope = (string)settings["Scope"] ?? string.Empty;
-            Query = (string)settings["Query"] ?? (list.IsLibrary ? "<OrderBy><FieldRef Name=\"FileLeafRef\" /></OrderBy>" : "<OrderBy><FieldRef Name=\"ID\" /></OrderBy>");
-            ViewFields = (settings["ViewFields"] as JArray)?.Select(f => (string)f).ToList()
-                         ?? (list.IsLibrary ? new List<string> { "DocIcon", "LinkFilename", "Modified", "Editor" } : new List<string> { "LinkTitle" });
-            PageName = SiteList.XmlName(Title).Replace("_x0020_", string.Empty) + ".aspx";
         }
 
         public SiteList List { get; }
         public Guid Id { get; }
         public string Title { get; }
         public bool Hidden { get; }
-        public bool DefaultView { get; }
         public int RowLimit { get; }
-        public string Scope { get; }
-        public string Query { get; }
-        public List<string> ViewFields { get; }
-        public string PageName { get; }
 
-        public int ScopeValue
-        {
-            get
-            {
-                switch (Scope.ToLowerInvariant())
-                {
-                    case "recursive": return 1;
-                    case "recursiveall": return 2;
-                    case "filesonly": return 3;
-                    default: return 0;
-                }
-            }
-        }
-
-        public string ServerRelativeUrl => List.IsLibrary ? List.RootUrl + "/Forms/" + PageName : List.RootUrl + "/" + PageName;
-
-        /// <summary>The view's CAML, as SharePoint gives it in ListViewXml.</summary>
-        public string ListViewXml
-        {
-            get
-            {
-                var sb = new StringBuilder();
-                sb.AppendFormat("<View Name=\"{{{0}}}\" ", Id.ToString().ToUpperInvariant());
-                if (DefaultView)
-                    sb.Append("DefaultView=\"TRUE\" ");
-                if (Scope.Length > 0)
-                    sb.AppendFormat("Scope=\"{0}\" ", Scope);
-                sb.AppendFormat("Type=\"HTML\" DisplayName=\"{0}\" Url=\"{1}\" Level=\"1\" BaseViewID=\"1\" ContentTypeID=\"0x\">",
-                    System.Security.SecurityElement.Escape(Title), System.Security.SecurityElement.Escape(ServerRelativeUrl));
-                sb.Append(Query.Length == 0 ? "<Query />" : "<Query>" + Query + "</Query>");
-                sb.Append("<ViewFields>");
-                foreach (var field in ViewFields)
-                    sb.AppendFormat("<FieldRef Name=\"{0}\" />", field);
-                sb.Append("</ViewFields>");
-                sb.AppendFormat("<RowLimit Paged=\"TRUE\">{0}</RowLimit>", RowLimit);
-                sb.Append("<JSLink>clienttemplates.js</JSLink><Toolbar Type=\"Standard\" /></View>");
-                return sb.ToString();
-            }
-        }
+        /// <summary>The view's CAML, as SharePoint gives it in ListViewXml: libraries by name, lists by ID.</summary>
+        public string ListViewXml =>
+            string.Format("<View Name=\"{{{0}}}\"><Query><OrderBy><FieldRef Name=\"{1}\" /></OrderBy></Query><RowLimit Paged=\"TRUE\">{2}</RowLimit></View>",
+                Id.ToString().ToUpperInvariant(), List.IsLibrary ? "FileLeafRef" : "ID", RowLimit);
     }
 
     internal sealed class SiteField
@@ -530,120 +423,37 @@ namespace SharePointStandIn
         public Guid Id;
         public string InternalName;
         public string Title;
-        public string TypeAsString;
-        public int FieldTypeKind;
-        public bool Hidden;
-        public bool ReadOnly;
-        public bool FromBaseType;
-        public List<string> Choices;
         public SiteList List;
 
         public string EntityPropertyName => InternalName.StartsWith("_", StringComparison.Ordinal) ? "OData_" + InternalName : InternalName;
 
+        /// <summary>
+        /// The built-in columns whose titles the list-item view reads: ID, Title and the two dates (it
+        /// leaves out ID, Created and Modified, and GUID with ID, whose name it holds).
+        /// </summary>
         public static IEnumerable<SiteField> BaseFields(SiteList list)
         {
-            yield return Base(list, "ID", "ID", "Counter", 5, false, true);
-            yield return Base(list, "ContentTypeId", "Content Type ID", "ContentTypeId", 25, true, true);
-            yield return Base(list, "ContentType", "Content Type", "Computed", 12, false, true);
-            yield return Base(list, "Title", "Title", "Text", 2, false, false);
-            yield return Base(list, "Modified", "Modified", "DateTime", 4, false, true);
-            yield return Base(list, "Created", "Created", "DateTime", 4, false, true);
-            yield return Base(list, "Author", "Created By", "User", 20, false, true);
-            yield return Base(list, "Editor", "Modified By", "User", 20, false, true);
-            yield return Base(list, "_UIVersionString", "Version", "Text", 2, false, true);
-            yield return Base(list, "Attachments", "Attachments", "Attachments", 19, false, true);
-            yield return Base(list, "FileLeafRef", "Name", "File", 18, !list.IsLibrary, false);
-            yield return Base(list, "FileRef", "URL Path", "Lookup", 7, true, true);
-            yield return Base(list, "FileDirRef", "Path", "Lookup", 7, true, true);
-            yield return Base(list, "FSObjType", "Item Type", "Lookup", 7, true, true);
-            yield return Base(list, "EncodedAbsUrl", "Encoded Absolute URL", "Computed", 12, true, true);
-            yield return Base(list, "GUID", "GUID", "Guid", 14, true, true);
+            yield return Base(list, "ID");
+            yield return Base(list, "Title");
+            yield return Base(list, "Modified");
+            yield return Base(list, "Created");
         }
 
-        private static SiteField Base(SiteList list, string name, string title, string type, int kind, bool hidden, bool readOnly)
+        private static SiteField Base(SiteList list, string name)
+        {
+            return new SiteField { Id = Site.MakeGuid("field", name), InternalName = name, Title = name, List = list };
+        }
+
+        /// <summary>A field the site's data brings, with its title from _site.json.</summary>
+        public static SiteField Custom(SiteList list, string name, JToken title)
         {
             return new SiteField
             {
-                Id = Site.MakeGuid("field", name),
-                InternalName = name,
-                Title = title,
-                TypeAsString = type,
-                FieldTypeKind = kind,
-                Hidden = hidden,
-                ReadOnly = readOnly,
-                FromBaseType = true,
-                List = list
-            };
-        }
-
-        /// <summary>A field the site's data brings: its title from _site.json, its type from the values.</summary>
-        public static SiteField Custom(SiteList list, string name, JToken settings, JToken sample, IEnumerable<JToken> values)
-        {
-            string type, title = name;
-            if (settings is JObject definition)
-            {
-                title = (string)definition["Title"] ?? name;
-                type = (string)definition["TypeAsString"] ?? InferType(sample);
-            }
-            else
-            {
-                if (settings != null && settings.Type == JTokenType.String)
-                    title = (string)settings;
-                type = InferType(sample);
-            }
-
-            var field = new SiteField
-            {
                 Id = Site.MakeGuid(list.Site.Seed, "field", list.Name, name),
                 InternalName = name,
-                Title = title,
-                TypeAsString = type,
-                FieldTypeKind = KindOf(type),
+                Title = title != null && title.Type == JTokenType.String ? (string)title : name,
                 List = list
             };
-            if (type == "Choice" || type == "MultiChoice")
-                field.Choices = values.Where(v => v != null).SelectMany(v => v.Type == JTokenType.Array ? v.Children() : (IEnumerable<JToken>)new[] { v })
-                    .Select(v => (string)v).Where(v => !string.IsNullOrEmpty(v)).Distinct().ToList();
-            return field;
-        }
-
-        private static string InferType(JToken sample)
-        {
-            switch (sample?.Type)
-            {
-                case JTokenType.Integer:
-                case JTokenType.Float: return "Number";
-                case JTokenType.Boolean: return "Boolean";
-                case JTokenType.Array: return "MultiChoice";
-                case JTokenType.Object: return sample["Url"] != null ? "URL" : "Lookup";
-                case JTokenType.String:
-                    var text = (string)sample;
-                    return text.Length > 255 || text.Contains("\n") || text.Contains("<") ? "Note" : "Text";
-                default: return "Text";
-            }
-        }
-
-        private static int KindOf(string type)
-        {
-            switch (type)
-            {
-                case "Integer": return 1;
-                case "Text": return 2;
-                case "Note": return 3;
-                case "DateTime": return 4;
-                case "Counter": return 5;
-                case "Choice": return 6;
-                case "Lookup": return 7;
-                case "Boolean": return 8;
-                case "Number": return 9;
-                case "Currency": return 10;
-                case "URL": return 11;
-                case "Computed": return 12;
-                case "Guid": return 14;
-                case "MultiChoice": return 15;
-                case "User": return 20;
-                default: return 2;
-            }
         }
     }
 }
