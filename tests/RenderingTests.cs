@@ -130,10 +130,11 @@ namespace EPiServer.ConnectForSharePoint.Tests
             var fields = model.Fields;
 
             Assert.Equal("Ann", model.Name);
+            // Only the list's own fields, titled by the list; the item's system fields are left out.
+            Assert.Equal(new[] { "Title", "Phone number", "Home page" }, fields.Select(f => f.Name));
             Assert.Contains(fields, f => f.Name == "Title" && f.Value == "Ann");
             Assert.Contains(fields, f => f.Name == "Phone number" && f.Value == "555" && f.Url == "");
             Assert.Contains(fields, f => f.Name == "Home page" && f.Value == "Ann's page" && f.Url == "http://ann.example/");
-            Assert.DoesNotContain(fields, f => new[] { "ID", "Created", "Modified", "__metadata", "FileSystemObjectType", "Phone", "Home" }.Contains(f.Name));
         }
 
         [Fact]
