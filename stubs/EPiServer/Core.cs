@@ -18,9 +18,7 @@ namespace EPiServer.Core
     [TypeConverter(typeof(ContentReferenceConverter))]
     public class ContentReference : IComparable
     {
-        public ContentReference() { }
         public ContentReference(int contentID) : this(contentID, 0, null) { }
-        public ContentReference(int contentID, int versionID) : this(contentID, versionID, null) { }
         public ContentReference(int contentID, string providerName) : this(contentID, 0, providerName) { }
 
         public ContentReference(int contentID, int versionID, string providerName)
@@ -135,8 +133,6 @@ namespace EPiServer.Core
 
     public interface IReadOnly
     {
-        bool IsReadOnly { get; }
-        void MakeReadOnly();
         object CreateWritableClone();
     }
 
@@ -144,11 +140,9 @@ namespace EPiServer.Core
     {
         VersionStatus Status { get; set; }
         DateTime? StartPublish { get; set; }
-        DateTime? StopPublish { get; set; }
-        bool IsPendingPublish { get; set; }
     }
 
-    public enum VersionStatus { NotCreated, Rejected, CheckedOut, CheckedIn, Published, PreviouslyPublished, DelayedPublish, AwaitingApproval }
+    public enum VersionStatus { NotCreated, CheckedOut, Published }
 
     public interface ICategorizable
     {
@@ -168,17 +162,13 @@ namespace EPiServer.Core
         public override string ToString() { return string.Join(",", this); }
     }
 
-    /// <summary>Base of all content; instances handed out by the repository are read-only until cloned.</summary>
+    /// <summary>Base of all content; the repository stores a clone of what is saved.</summary>
     [Serializable]
     public abstract class ContentData : IContentData, IReadOnly
     {
-        public bool IsReadOnly { get; private set; }
-        public void MakeReadOnly() { IsReadOnly = true; }
-
         public virtual ContentData CreateWritableClone()
         {
             var clone = (ContentData)MemberwiseClone();
-            clone.IsReadOnly = false;
             clone.OnCloned();
             return clone;
         }
@@ -198,7 +188,6 @@ namespace EPiServer.Core
         {
             ContentLink = ContentReference.EmptyReference;
             ParentLink = ContentReference.EmptyReference;
-            Created = Changed = Saved = DateTime.Now;
             Category = new CategoryList();
         }
 
@@ -251,8 +240,6 @@ namespace EPiServer.Core
         public virtual string RouteSegment { get; set; }
         public virtual VersionStatus Status { get; set; }
         public virtual DateTime? StartPublish { get; set; }
-        public virtual DateTime? StopPublish { get; set; }
-        public virtual bool IsPendingPublish { get; set; }
 
         /// <summary>Blobs of this item live under "epi.fx.blob://default/{content guid}".</summary>
         public virtual Uri BinaryDataContainer
@@ -276,9 +263,9 @@ namespace EPiServer.Core
         ContentReference _contentLink = ContentReference.EmptyReference, _parentLink = ContentReference.EmptyReference;
         Guid _guid;
         int _typeId;
-        bool _deleted, _pending;
+        bool _deleted;
         VersionStatus _status;
-        DateTime? _start, _stop;
+        DateTime? _start;
 
         string IContent.Name { get { return _name; } set { _name = value; } }
         ContentReference IContent.ContentLink { get { return _contentLink; } set { _contentLink = value; } }
@@ -288,8 +275,6 @@ namespace EPiServer.Core
         bool IContent.IsDeleted { get { return _deleted; } set { _deleted = value; } }
         VersionStatus IVersionable.Status { get { return _status; } set { _status = value; } }
         DateTime? IVersionable.StartPublish { get { return _start; } set { _start = value; } }
-        DateTime? IVersionable.StopPublish { get { return _stop; } set { _stop = value; } }
-        bool IVersionable.IsPendingPublish { get { return _pending; } set { _pending = value; } }
 
         protected override void OnCloned()
         {
@@ -318,23 +303,20 @@ namespace EPiServer.Core
 
     public class LanguageLoaderOption : LoaderOption
     {
-        public bool FallbackToMaster { get; private set; }
-        public static LanguageLoaderOption FallbackWithMaster() { return new LanguageLoaderOption { FallbackToMaster = true }; }
+        public static LanguageLoaderOption FallbackWithMaster() { return new LanguageLoaderOption(); }
     }
 
     public class LoaderOptions : IEnumerable<LoaderOption>
     {
         readonly List<LoaderOption> _options = new List<LoaderOption>();
         public void Add(LoaderOption option) { _options.Add(option); }
-        public T Get<T>() where T : LoaderOption { return _options.OfType<T>().FirstOrDefault(); }
         public IEnumerator<LoaderOption> GetEnumerator() { return _options.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class ContentNotFoundException : Exception
     {
-        public ContentNotFoundException(ContentReference contentLink) : base("Content with id " + contentLink + " was not found") { ContentLink = contentLink; }
-        public ContentReference ContentLink { get; private set; }
+        public ContentNotFoundException(ContentReference contentLink) : base("Content with id " + contentLink + " was not found") { }
     }
 
     public class TypeMismatchException : Exception
@@ -402,7 +384,7 @@ namespace EPiServer.Construction
 
 namespace EPiServer.DataAccess
 {
-    public enum SaveAction { Default = 0, Save = 1, CheckIn = 2, Publish = 3 }
+    public enum SaveAction { Save, Publish }
 }
 
 namespace EPiServer.DataAnnotations
@@ -413,8 +395,6 @@ namespace EPiServer.DataAnnotations
         public string GUID { get; set; }
         public string DisplayName { get; set; }
         public string Description { get; set; }
-        public string GroupName { get; set; }
-        public int Order { get; set; }
     }
 }
 

@@ -14,10 +14,7 @@ namespace EPiServer.DataAbstraction
     public class ContentType
     {
         public int ID { get; set; }
-        public Guid GUID { get; set; }
         public string Name { get; set; }
-        public string DisplayName { get; set; }
-        public string Description { get; set; }
         public Type ModelType { get; set; }
         public override string ToString() { return Name; }
     }
@@ -27,7 +24,6 @@ namespace EPiServer.DataAbstraction
         ContentType Load(Type modelType);
         ContentType Load(int id);
         ContentType Load(string name);
-        ContentType Load(Guid guid);
         IEnumerable<ContentType> List();
     }
 
@@ -38,37 +34,28 @@ namespace EPiServer.DataAbstraction
 
         public ContentTypeRepository(IEnumerable<Assembly> assemblies)
         {
-            Register(typeof(PageData), "SysRoot", new Guid("3fa7d9e7-877b-11d3-827c-00a024cacfcb"), null, null);
-            Register(typeof(ContentFolder), "SysContentFolder", new Guid("52f8d1e9-6d87-4db6-a465-41890289fb78"), null, null);
+            Register(typeof(PageData), "SysRoot");
+            Register(typeof(ContentFolder), "SysContentFolder");
             var modelTypes = assemblies.SelectMany(Framework.Initialization.InitializationEngine.LoadableTypes)
                 .Where(t => t.IsClass && !t.IsAbstract && typeof(IContentData).IsAssignableFrom(t) && t.IsDefined(typeof(ContentTypeAttribute), false))
                 .OrderBy(t => t.FullName, StringComparer.Ordinal);
-            foreach (var type in modelTypes)
-            {
-                var attribute = (ContentTypeAttribute)type.GetCustomAttributes(typeof(ContentTypeAttribute), false)[0];
-                Guid guid;
-                if (!Guid.TryParse(attribute.GUID, out guid)) guid = Guid.Empty;
-                Register(type, type.Name, guid, attribute.DisplayName, attribute.Description);
-            }
+            foreach (var type in modelTypes) Register(type, type.Name);
         }
 
-        void Register(Type modelType, string name, Guid guid, string displayName, string description)
+        void Register(Type modelType, string name)
         {
-            _types.Add(new ContentType { ID = _types.Count + 1, ModelType = modelType, Name = name, GUID = guid, DisplayName = displayName ?? name, Description = description });
+            _types.Add(new ContentType { ID = _types.Count + 1, ModelType = modelType, Name = name });
         }
 
         public ContentType Load(Type modelType) { return modelType == null ? null : _types.FirstOrDefault(t => t.ModelType == modelType); }
         public ContentType Load(int id) { return _types.FirstOrDefault(t => t.ID == id); }
         public ContentType Load(string name) { return _types.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)); }
-        public ContentType Load(Guid guid) { return _types.FirstOrDefault(t => t.GUID == guid); }
         public IEnumerable<ContentType> List() { return _types.ToList(); }
     }
 
     public class ContentUsage
     {
         public ContentReference ContentLink { get; set; }
-        public string Name { get; set; }
-        public string LanguageBranch { get; set; }
     }
 
     public interface IContentModelUsage
@@ -86,18 +73,16 @@ namespace EPiServer.DataAbstraction
         {
             return _repository.AllLocalContent()
                 .Where(c => c.ContentTypeID == contentType.ID)
-                .Select(c => new ContentUsage { ContentLink = c.ContentLink, Name = c.Name, LanguageBranch = LanguageBranchRepository.DefaultLanguage })
+                .Select(c => new ContentUsage { ContentLink = c.ContentLink })
                 .ToList();
         }
     }
 
     public class Category
     {
-        public Category() { }
-        public Category(string name, string description) { Name = name; Description = description; }
+        public Category(string name, string description) { Name = name; }
         public int ID { get; set; }
         public string Name { get; set; }
-        public string Description { get; set; }
     }
 
     /// <summary>Categories by name; the host (or a test) saves them, the add-on looks SharePoint tags up by name.</summary>
@@ -109,11 +94,6 @@ namespace EPiServer.DataAbstraction
         public virtual Category Get(string name)
         {
             lock (_lock) return _categories.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-        }
-
-        public virtual Category Get(int id)
-        {
-            lock (_lock) return _categories.FirstOrDefault(c => c.ID == id);
         }
 
         public virtual void Save(Category category)
@@ -133,7 +113,6 @@ namespace EPiServer.DataAbstraction
         public string LanguageID { get; private set; }
         public string Name { get; private set; }
         public bool Enabled { get; set; }
-        public CultureInfo Culture { get { return CultureInfo.GetCultureInfo(LanguageID); } }
 
         public static ILanguageBranchRepository LanguageBranchRepository
         {
@@ -164,15 +143,13 @@ namespace EPiServer.DataAbstraction
         public LanguageBranch LoadFirstEnabledBranch() { return _branches.FirstOrDefault(b => b.Enabled); }
     }
 
-    public enum ScheduledIntervalType { None, Minutes, Hours, Days, Weeks, Months, Years }
+    public enum ScheduledIntervalType { Hours }
 
     public class MappedIdentity
     {
         public ContentReference ContentLink { get; internal set; }
         public Guid ContentGuid { get; internal set; }
         public Uri ExternalIdentifier { get; internal set; }
-        public string ProviderName { get { return ExternalIdentifier.Host; } }
-        public string ProviderUniqueId { get { return Uri.UnescapeDataString(ExternalIdentifier.AbsolutePath.TrimStart('/')); } }
 
         public static Uri ConstructExternalIdentifier(string providerName, string providerUniqueId)
         {
@@ -215,11 +192,6 @@ namespace EPiServer.DataAbstraction
                 _identities.Add(identity);
                 return identity;
             }
-        }
-
-        public virtual IList<MappedIdentity> List(string providerName)
-        {
-            lock (_lock) return _identities.Where(i => string.Equals(i.ProviderName, providerName, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         public virtual void Delete(Uri externalIdentifier)

@@ -1,5 +1,5 @@
 // Stand-in for the CMS host's dynamic data store (EPiServer.Data, EPiServer.Data.Dynamic), written from the
-// add-on's calls: stores by type or name keeping copies of the saved objects in memory.
+// add-on's calls: stores by type keeping copies of the saved objects in memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,17 +15,7 @@ namespace EPiServer.Data
         public long StoreId { get; private set; }
         public Guid ExternalId { get; private set; }
 
-        public static Identity NewIdentity() { return new Identity(0, Guid.NewGuid()); }
         public static Identity NewIdentity(Guid externalId) { return new Identity(0, externalId); }
-
-        public override bool Equals(object obj)
-        {
-            var other = obj as Identity;
-            return other != null && (ExternalId != Guid.Empty ? other.ExternalId == ExternalId : other.StoreId == StoreId);
-        }
-
-        public override int GetHashCode() { return ExternalId.GetHashCode(); }
-        public override string ToString() { return StoreId + ":" + ExternalId; }
     }
 }
 
@@ -52,7 +42,6 @@ namespace EPiServer.Data.Dynamic
         public static DynamicDataStoreFactory Instance
         {
             get { return _instance ?? (_instance = new DynamicDataStoreFactory()); }
-            set { _instance = value; }
         }
 
         /// <summary>Drops every store (a fresh host start).</summary>
@@ -72,30 +61,16 @@ namespace EPiServer.Data.Dynamic
             return attribute != null && !string.IsNullOrEmpty(attribute.StoreName) ? attribute.StoreName : type.FullName;
         }
 
-        /// <summary>The store of the type; created on first use when the type asks for it, else null until created.</summary>
-        public virtual DynamicDataStore GetStore(Type type)
-        {
-            var attribute = AttributeOf(type);
-            return attribute != null && attribute.AutomaticallyCreateStore ? CreateStore(type) : GetStore(GetStoreNameForType(type));
-        }
+        /// <summary>The store of the type, created on first use (the add-on's stored types ask for that).</summary>
+        public virtual DynamicDataStore GetStore(Type type) { return CreateStore(type); }
 
-        public virtual DynamicDataStore GetStore(string storeName)
+        public virtual DynamicDataStore CreateStore(Type type)
         {
+            var storeName = GetStoreNameForType(type);
             lock (_stores)
             {
                 DynamicDataStore store;
-                return _stores.TryGetValue(storeName, out store) ? store : null;
-            }
-        }
-
-        public virtual DynamicDataStore CreateStore(Type type) { return CreateStore(GetStoreNameForType(type), type); }
-
-        public virtual DynamicDataStore CreateStore(string storeName, Type type)
-        {
-            lock (_stores)
-            {
-                DynamicDataStore store;
-                if (!_stores.TryGetValue(storeName, out store)) _stores[storeName] = store = new DynamicDataStore(storeName, type);
+                if (!_stores.TryGetValue(storeName, out store)) _stores[storeName] = store = new DynamicDataStore();
                 return store;
             }
         }
@@ -107,11 +82,6 @@ namespace EPiServer.Data.Dynamic
         readonly List<KeyValuePair<Identity, object>> _rows = new List<KeyValuePair<Identity, object>>();
         readonly object _lock = new object();
         long _lastStoreId;
-
-        public DynamicDataStore(string name, Type storeType) { Name = name; StoreType = storeType; }
-
-        public string Name { get; private set; }
-        public Type StoreType { get; private set; }
 
         static PropertyInfo IdProperty(Type type)
         {

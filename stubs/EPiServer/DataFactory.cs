@@ -20,10 +20,7 @@ namespace EPiServer
     public class ContentEventArgs : EventArgs
     {
         public ContentEventArgs(ContentReference contentLink) { ContentLink = contentLink; }
-        public ContentEventArgs(IContent content) { Content = content; ContentLink = content.ContentLink; }
         public ContentReference ContentLink { get; set; }
-        public IContent Content { get; set; }
-        public ContentReference TargetLink { get; set; }
     }
 
     public class CopyContentEventArgs : ContentEventArgs
@@ -35,7 +32,6 @@ namespace EPiServer
     public interface IContentEvents
     {
         event EventHandler<ContentEventArgs> CreatedContent;
-        event EventHandler<ContentEventArgs> MovedContent;
     }
 
     public interface IContentRepository
@@ -51,7 +47,6 @@ namespace EPiServer
         ContentReference Save(IContent content, SaveAction action);
         ContentReference Save(IContent content, SaveAction action, AccessLevel access);
         void Move(ContentReference contentLink, ContentReference destination);
-        void Move(ContentReference contentLink, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess);
         void MoveToWastebasket(ContentReference contentLink);
         void Delete(ContentReference contentLink, bool forceDelete);
         void Delete(ContentReference contentLink, bool forceDelete, AccessLevel access);
@@ -92,7 +87,6 @@ namespace EPiServer
             content.ContentGuid = Guid.NewGuid();
             content.ContentTypeID = _contentTypes.Load(typeName).ID;
             ((IRoutable)content).RouteSegment = name == "SysGlobalAssets" ? "globalassets" : null;
-            content.MakeReadOnly();
             _contents[link.ID] = content;
         }
 
@@ -133,8 +127,6 @@ namespace EPiServer
             if (cached != null) return cached;
             var content = provider.LoadContentInternal(contentLink, LanguageSelector.AutoDetect());
             if (content == null) return null;
-            var readOnly = content as IReadOnly;
-            if (readOnly != null) readOnly.MakeReadOnly();
             CacheManager.Insert(DataFactoryCache.PageMasterLanguageCacheKey(contentLink), content,
                 new CacheEvictionPolicy(TimeSpan.Zero, CacheTimeoutType.Undefined, new[] { DataFactoryCache.PageCommonCacheKey(contentLink) }));
             return content;
@@ -261,8 +253,6 @@ namespace EPiServer
             var stored = (IContent)((IReadOnly)content).CreateWritableClone();
             var routable = stored as IRoutable;
             if (routable != null && string.IsNullOrEmpty(routable.RouteSegment)) routable.RouteSegment = _urlSegments.GetUrlSegment(stored.Name);
-            var basic = stored as BasicContent;
-            if (basic != null) basic.Saved = DateTime.Now;
             var versionable = stored as IVersionable;
             if (versionable != null)
             {
@@ -287,11 +277,10 @@ namespace EPiServer
                 else stored.ParentLink = existing.ParentLink; // saving never moves content, Move does
                 stored.ContentLink = stored.ContentLink.ToReferenceWithoutVersion();
                 stored.IsDeleted = IsUnderWastebasket(stored.ParentLink);
-                ((IReadOnly)stored).MakeReadOnly();
                 _contents[stored.ContentLink.ID] = stored;
             }
             content.ContentLink = stored.ContentLink;
-            if (isNew) Raise(CreatedContent, new ContentEventArgs(stored));
+            if (isNew) Raise(CreatedContent, new ContentEventArgs(stored.ContentLink));
             return stored.ContentLink;
         }
 
@@ -312,12 +301,11 @@ namespace EPiServer
             Move(contentLink, destination, AccessLevel.Edit, AccessLevel.Create);
         }
 
-        public void Move(ContentReference contentLink, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess)
+        void Move(ContentReference contentLink, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess)
         {
             if (contentLink.IsExternalProvider || destination.IsExternalProvider) throw new NotSupportedException("Content of a content provider cannot be moved in the in-memory host");
             _security.Demand(contentLink, requiredSourceAccess);
             _security.Demand(destination, requiredDestinationAccess);
-            IContent moved;
             lock (_lock)
             {
                 IContent content;
@@ -329,15 +317,13 @@ namespace EPiServer
                 clone.ParentLink = destination.ToReferenceWithoutVersion();
                 Store(clone);
                 foreach (var descendant in GetDescendents(contentLink)) Store((IContent)((IReadOnly)_contents[descendant.ID]).CreateWritableClone());
-                moved = _contents[contentLink.ID];
             }
-            Raise(MovedContent, new ContentEventArgs(moved) { TargetLink = destination });
+            Raise(MovedContent, new ContentEventArgs(contentLink.ToReferenceWithoutVersion()));
         }
 
         void Store(IContent clone)
         {
             clone.IsDeleted = IsUnderWastebasket(clone.ParentLink);
-            ((IReadOnly)clone).MakeReadOnly();
             _contents[clone.ContentLink.ID] = clone;
         }
 
@@ -464,7 +450,6 @@ namespace EPiServer
     public class Url
     {
         public static string Decode(string url) { return System.Web.HttpUtility.UrlDecode(url); }
-        public static string Encode(string url) { return System.Web.HttpUtility.UrlPathEncode(url); }
     }
 }
 
@@ -488,12 +473,6 @@ namespace EPiServer.Core
         {
             ContentFactory = contentFactory;
             _contentTypeRepository = contentTypeRepository;
-            TemplateResolver = templateResolver;
-            UrlSegmentHandler = urlSegmentHandler;
-            LanguageBranchRepository = languageBranchRepository;
-            FolderIdGenerator = folderIdGenerator;
-            ContentCopyHandler = contentCopyHandler;
-            ValidationService = validationService;
         }
 
         /// <summary>The key set when the host registered the provider.</summary>
@@ -510,12 +489,6 @@ namespace EPiServer.Core
 
         protected ContentFactory ContentFactory { get; private set; }
         protected IContentTypeRepository ContentTypeRepository { get { return _contentTypeRepository(); } }
-        protected TemplateResolver TemplateResolver { get; private set; }
-        protected UrlSegmentHandler UrlSegmentHandler { get; private set; }
-        protected ILanguageBranchRepository LanguageBranchRepository { get; private set; }
-        protected IFolderIDGenerator FolderIdGenerator { get; private set; }
-        protected IContentCopyHandler ContentCopyHandler { get; private set; }
-        protected IValidationService ValidationService { get; private set; }
 
         protected abstract IContent LoadContent(ContentReference contentLink, ILanguageSelector languageSelector);
 

@@ -23,7 +23,6 @@ namespace EPiServer.Framework
     public interface IInitializableModule
     {
         void Initialize(Initialization.InitializationEngine context);
-        void Uninitialize(Initialization.InitializationEngine context);
     }
 }
 
@@ -80,8 +79,6 @@ namespace EPiServer.Framework.Initialization
         /// <summary>The assemblies scanned; when none are added, the loaded ones and those in the bin folder that use the host.</summary>
         public IList<Assembly> Assemblies { get { return _assemblies; } }
 
-        public IEnumerable<IInitializableModule> Modules { get { return _modules; } }
-
         /// <summary>Registers a content provider type (built with a string constructor taking the key) under its key.</summary>
         public void AddContentProvider(string name, Type providerType, Func<ContentReference> entryPoint = null)
         {
@@ -124,7 +121,7 @@ namespace EPiServer.Framework.Initialization
 
             _modules.AddRange(OrderModules(_assemblies.SelectMany(LoadableTypes)
                 .Where(t => t.IsClass && !t.IsAbstract && typeof(IInitializableModule).IsAssignableFrom(t) && t.IsDefined(typeof(InitializableModuleAttribute), false))));
-            var context = new ServiceConfigurationContext(this, Services);
+            var context = new ServiceConfigurationContext();
             foreach (var configurable in _modules.OfType<IConfigurableModule>()) configurable.ConfigureContainer(context);
             foreach (var module in _modules)
             {
@@ -134,12 +131,6 @@ namespace EPiServer.Framework.Initialization
             }
             var handler = InitComplete;
             if (handler != null) handler(this, EventArgs.Empty);
-        }
-
-        public void Uninitialize()
-        {
-            foreach (var module in Enumerable.Reverse(_modules)) module.Uninitialize(this);
-            _modules.Clear();
         }
 
         void RegisterHostServices()
@@ -317,7 +308,11 @@ namespace EPiServer.Framework.Blobs
     {
         public abstract Blob CreateBlob(Uri id, string extension);
         public abstract Blob GetBlob(Uri id);
-        public abstract void Delete(Uri id);
+
+        public virtual void Delete(Uri id)
+        {
+            throw new NotSupportedException("Blob provider " + GetType().Name + " does not delete blobs");
+        }
     }
 
     /// <summary>Blob ids are "epi.fx.blob://{provider}/{container}/{file}"; the provider is picked by the id's host.</summary>
@@ -375,11 +370,6 @@ namespace EPiServer.Framework.Blobs
         public override Blob CreateBlob(Uri id, string extension) { return new MemoryBlob(id, this); }
         public override Blob GetBlob(Uri id) { return new MemoryBlob(id, this); }
 
-        public override void Delete(Uri id)
-        {
-            lock (_data) foreach (var key in _data.Keys.Where(k => k == id || k.ToString().StartsWith(id.ToString().TrimEnd('/') + "/", StringComparison.Ordinal)).ToList()) _data.Remove(key);
-        }
-
         internal byte[] Read(Uri id)
         {
             lock (_data)
@@ -426,7 +416,7 @@ namespace EPiServer.Framework.Cache
 {
     using System.Collections.Generic;
 
-    public enum CacheTimeoutType { Undefined, Sliding, Absolute }
+    public enum CacheTimeoutType { Undefined, Sliding }
 
     public class CacheEvictionPolicy
     {
@@ -484,8 +474,5 @@ namespace EPiServer.Packaging
         public abstract void AfterInstall();
         public abstract void AfterUpdate();
         public abstract void BeforeUninstall();
-
-        /// <summary>The package itself holds nothing to release.</summary>
-        public virtual void Uninitialize(InitializationEngine context) { }
     }
 }

@@ -10,18 +10,17 @@ using System.Linq;
 
 namespace EPiServer.ImageLibrary
 {
-    public enum ImageEditorCommand { Resize, ThumbnailByArea }
+    public enum ImageEditorCommand { ThumbnailByArea }
 
+    /// <summary>An operation on an image; ThumbnailByArea is the one command there is.</summary>
     public class ImageOperation
     {
         public ImageOperation(ImageEditorCommand command, int width, int height)
         {
-            Command = command;
             Width = width;
             Height = height;
         }
 
-        public ImageEditorCommand Command { get; private set; }
         public int Width { get; private set; }
         public int Height { get; private set; }
     }
@@ -29,13 +28,11 @@ namespace EPiServer.ImageLibrary
     public class ImageServiceClient : IDisposable
     {
         /// <summary>The endpoint name picks a remote service in the real host; here the image is rendered locally.</summary>
-        public ImageServiceClient(string endpointConfigurationName) { EndpointConfigurationName = endpointConfigurationName; }
-
-        public string EndpointConfigurationName { get; private set; }
+        public ImageServiceClient(string endpointConfigurationName) { }
 
         /// <summary>
-        /// Applies the operations in turn: Resize to exactly width x height, ThumbnailByArea to the size whose area is
-        /// width x height with the image's aspect ratio. The result is encoded as mimeType (JPEG with the given quality).
+        /// Applies the operations in turn, each (ThumbnailByArea) scaling to the size whose area is width x height with
+        /// the image's aspect ratio. The result is encoded as mimeType (JPEG with the given quality).
         /// </summary>
         public byte[] RenderImage(byte[] imageData, IEnumerable<ImageOperation> operations, string mimeType, float zoomFactor, int quality)
         {
@@ -45,13 +42,8 @@ namespace EPiServer.ImageLibrary
             {
                 foreach (var operation in operations)
                 {
-                    Size size;
-                    if (operation.Command == ImageEditorCommand.ThumbnailByArea)
-                    {
-                        var scale = Math.Sqrt((double)operation.Width * operation.Height / ((double)image.Width * image.Height));
-                        size = new Size(Math.Max(1, (int)Math.Round(image.Width * scale)), Math.Max(1, (int)Math.Round(image.Height * scale)));
-                    }
-                    else size = new Size(operation.Width, operation.Height);
+                    var scale = Math.Sqrt((double)operation.Width * operation.Height / ((double)image.Width * image.Height));
+                    var size = new Size(Math.Max(1, (int)Math.Round(image.Width * scale)), Math.Max(1, (int)Math.Round(image.Height * scale)));
                     size = new Size(Math.Max(1, (int)Math.Round(size.Width * zoomFactor)), Math.Max(1, (int)Math.Round(size.Height * zoomFactor)));
                     var scaled = new Bitmap(size.Width, size.Height);
                     using (var graphics = Graphics.FromImage(scaled))

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace EPiServer.Logging
 {
-    public enum Level { Trace, Debug, Information, Warning, Error, Critical }
+    public enum Level { Debug, Information, Warning, Error }
 
     public interface ILogger
     {
@@ -32,7 +32,6 @@ namespace EPiServer.Logging
             return new ConsoleLogger(method != null && method.DeclaringType != null ? method.DeclaringType.FullName : "EPiServer");
         }
 
-        public static ILogger GetLogger(Type type) { return new ConsoleLogger(type.FullName); }
         public static ILogger GetLogger(string name) { return new ConsoleLogger(name); }
     }
 
@@ -72,16 +71,10 @@ namespace EPiServer.Logging
         public static void Debug(this ILogger logger, string message, Exception exception) { Write(logger, Level.Debug, message, exception, null); }
         public static void Debug(this ILogger logger, string format, params object[] args) { Write(logger, Level.Debug, format, null, args); }
         public static void Information(this ILogger logger, string message) { Write(logger, Level.Information, message, null, null); }
-        public static void Information(this ILogger logger, string message, Exception exception) { Write(logger, Level.Information, message, exception, null); }
         public static void Information(this ILogger logger, string format, params object[] args) { Write(logger, Level.Information, format, null, args); }
         public static void Warning(this ILogger logger, string message) { Write(logger, Level.Warning, message, null, null); }
-        public static void Warning(this ILogger logger, string message, Exception exception) { Write(logger, Level.Warning, message, exception, null); }
-        public static void Warning(this ILogger logger, string format, params object[] args) { Write(logger, Level.Warning, format, null, args); }
         public static void Error(this ILogger logger, string message) { Write(logger, Level.Error, message, null, null); }
         public static void Error(this ILogger logger, string message, Exception exception) { Write(logger, Level.Error, message, exception, null); }
         public static void Error(this ILogger logger, string format, params object[] args) { Write(logger, Level.Error, format, null, args); }
-        public static void Critical(this ILogger logger, string message) { Write(logger, Level.Critical, message, null, null); }
-        public static void Critical(this ILogger logger, string message, Exception exception) { Write(logger, Level.Critical, message, exception, null); }
-        public static void Critical(this ILogger logger, string format, params object[] args) { Write(logger, Level.Critical, format, null, args); }
     }
 }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using EPiServer.Framework.Initialization;
 using EPiServer.Framework.Localization;
 using EPiServer.PlugIn;
@@ -12,16 +11,8 @@ using EPiServer.ServiceLocation;
 
 namespace EPiServer.BaseLibrary.Scheduling
 {
-    public class JobStatusChangedEventArgs : EventArgs
-    {
-        public JobStatusChangedEventArgs(string statusMessage) { StatusMessage = statusMessage; }
-        public string StatusMessage { get; private set; }
-    }
-
     public abstract class JobBase
     {
-        public event EventHandler<JobStatusChangedEventArgs> StatusChanged;
-
         public bool IsStoppable { get; protected set; }
 
         public abstract string Execute();
@@ -29,11 +20,8 @@ namespace EPiServer.BaseLibrary.Scheduling
         /// <summary>A job that cannot stop ignores the request.</summary>
         public virtual void Stop() { }
 
-        protected void OnStatusChanged(string statusMessage)
-        {
-            var handler = StatusChanged;
-            if (handler != null) handler(this, new JobStatusChangedEventArgs(statusMessage));
-        }
+        /// <summary>The CMS shows the message as the running job's status; nothing in the in-memory host shows it.</summary>
+        protected void OnStatusChanged(string statusMessage) { }
     }
 }
 
@@ -65,11 +53,8 @@ namespace EPiServer.Scheduler
         }
 
         public bool IsRunning { get; internal set; }
-        public string CurrentStatusMessage { get; internal set; }
         public string LastExecutionMessage { get; internal set; }
         public bool HasLastExecutionFailed { get; internal set; }
-        public DateTime? LastExecution { get; internal set; }
-        internal JobBase Instance { get; set; }
     }
 
     /// <summary>The classes with [ScheduledPlugIn] in the scanned assemblies.</summary>
@@ -106,10 +91,7 @@ namespace EPiServer.Scheduler
             {
                 if (job.IsRunning) throw new InvalidOperationException("Job '" + job.Name + "' is already running");
                 job.IsRunning = true;
-                job.Instance = instance;
-                job.CurrentStatusMessage = null;
             }
-            instance.StatusChanged += (s, e) => job.CurrentStatusMessage = e.StatusMessage;
             try
             {
                 job.LastExecutionMessage = instance.Execute();
@@ -122,33 +104,9 @@ namespace EPiServer.Scheduler
             }
             finally
             {
-                job.LastExecution = DateTime.Now;
-                lock (job)
-                {
-                    job.IsRunning = false;
-                    job.Instance = null;
-                }
+                lock (job) job.IsRunning = false;
             }
             return job.LastExecutionMessage;
-        }
-
-        /// <summary>Runs the job on a background thread.</summary>
-        public Thread Start(ScheduledJob job)
-        {
-            var thread = new Thread(() => Run(job)) { IsBackground = true, Name = "Scheduled job " + job.Name };
-            thread.Start();
-            return thread;
-        }
-
-        /// <summary>Asks a running, stoppable job to stop.</summary>
-        public bool Stop(ScheduledJob job)
-        {
-            lock (job)
-            {
-                if (job.Instance == null || !job.Instance.IsStoppable) return false;
-                job.Instance.Stop();
-                return true;
-            }
         }
     }
 }

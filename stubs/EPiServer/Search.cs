@@ -14,17 +14,11 @@ namespace EPiServer.Search
     {
         public string Id { get; set; }
         public string Title { get; set; }
-        public string ItemType { get; set; }
-        public string NamedIndex { get; set; }
-        public DateTime Created { get; set; }
-        public DateTime Modified { get; set; }
         public IList<string> VirtualPathNodes { get; set; }
     }
 
-    public class SearchIndexConfig
-    {
-        public string NamedIndex { get; set; } = "default";
-    }
+    /// <summary>The index settings handed to a content search handler (the in-memory host keeps one index).</summary>
+    public class SearchIndexConfig { }
 
     public class SearchSection
     {
@@ -70,13 +64,11 @@ namespace EPiServer
     {
         readonly SearchHandler _searchHandler;
         readonly IContentRepository _contentRepository;
-        readonly SearchIndexConfig _searchIndexConfig;
 
         public ContentSearchHandler(SearchHandler searchHandler, IContentRepository contentRepository, IContentTypeRepository contentTypeRepository, SearchIndexConfig searchIndexConfig)
         {
             _searchHandler = searchHandler;
             _contentRepository = contentRepository;
-            _searchIndexConfig = searchIndexConfig;
         }
 
         public bool ServiceActive { get; set; }
@@ -98,31 +90,16 @@ namespace EPiServer
         public virtual void UpdateItem(IContent content)
         {
             if (!ServiceActive) return;
-            var basic = content as BasicContent;
             _searchHandler.UpdateIndex(new IndexItem
             {
                 Id = content.ContentGuid + "|" + DataAbstraction.LanguageBranchRepository.DefaultLanguage,
                 Title = content.Name,
-                ItemType = content.GetType().FullName,
-                NamedIndex = _searchIndexConfig.NamedIndex,
-                Created = basic != null ? basic.Created : DateTime.Now,
-                Modified = basic != null ? basic.Saved : DateTime.Now,
                 VirtualPathNodes = GetVirtualPathNodes(content.ContentLink, _contentRepository).ToList()
             });
         }
 
-        /// <summary>Indexes every published content item of the site.</summary>
-        public virtual void IndexPublishedContent()
-        {
-            if (!ServiceActive) return;
-            foreach (var link in _contentRepository.GetDescendents(ContentReference.RootPage))
-            {
-                IContent content;
-                if (!_contentRepository.TryGet(link, out content) || content.IsDeleted) continue;
-                var versionable = content as IVersionable;
-                if (versionable == null || versionable.Status == VersionStatus.Published) UpdateItem(content);
-            }
-        }
+        /// <summary>Indexes the published content; the add-on's handler overrides it to index the content it synced.</summary>
+        public virtual void IndexPublishedContent() { }
 
         public virtual void ReIndex() { IndexPublishedContent(); }
     }

@@ -14,12 +14,10 @@ namespace EPiServer.Security
     [Flags]
     public enum AccessLevel
     {
-        NoAccess = 0, Read = 1, Create = 2, Edit = 4, Delete = 8, Publish = 16, Administer = 32, FullAccess = 63
+        NoAccess = 0, Read = 1, Create = 2, Edit = 4, Delete = 8, Publish = 16, FullAccess = 63
     }
 
-    public enum SecurityEntityType { Role, User }
-
-    public enum SecuritySaveType { None, Replace, Modify }
+    public enum SecuritySaveType { Replace }
 
     public static class PrincipalInfo
     {
@@ -54,9 +52,6 @@ namespace EPiServer.Security
         {
             if (string.Equals(role, "Everyone", StringComparison.OrdinalIgnoreCase)) return true;
             if (principal == null) return false;
-            var authenticated = principal.Identity != null && principal.Identity.IsAuthenticated;
-            if (string.Equals(role, "Authenticated", StringComparison.OrdinalIgnoreCase)) return authenticated;
-            if (string.Equals(role, "Anonymous", StringComparison.OrdinalIgnoreCase)) return !authenticated;
             if (string.Equals(role, "CmsAdmins", StringComparison.OrdinalIgnoreCase) && (principal.IsInRole("WebAdmins") || principal.IsInRole("Administrators"))) return true;
             return principal.IsInRole(role);
         }
@@ -65,16 +60,12 @@ namespace EPiServer.Security
     [Serializable]
     public class AccessControlEntry
     {
-        public AccessControlEntry(string name, AccessLevel access) : this(name, access, SecurityEntityType.Role) { }
-        public AccessControlEntry(string name, AccessLevel access, SecurityEntityType entityType) { Name = name; Access = access; EntityType = entityType; }
+        public AccessControlEntry(string name, AccessLevel access) { Name = name; Access = access; }
         public string Name { get; private set; }
         public AccessLevel Access { get; private set; }
-        public SecurityEntityType EntityType { get; private set; }
 
         internal bool Matches(IPrincipal principal)
         {
-            if (EntityType == SecurityEntityType.User)
-                return principal != null && principal.Identity != null && string.Equals(principal.Identity.Name, Name, StringComparison.OrdinalIgnoreCase);
             return PrincipalInfo.IsInRole(principal, Name);
         }
     }
@@ -135,7 +126,7 @@ namespace EPiServer.Security
         public void AddEntry(AccessControlEntry entry)
         {
             ThrowIfReadOnly();
-            _entries.RemoveAll(e => string.Equals(e.Name, entry.Name, StringComparison.OrdinalIgnoreCase) && e.EntityType == entry.EntityType);
+            _entries.RemoveAll(e => string.Equals(e.Name, entry.Name, StringComparison.OrdinalIgnoreCase));
             _entries.Add(entry);
         }
 
@@ -202,18 +193,13 @@ namespace EPiServer.DataAbstraction
             return empty;
         }
 
+        /// <summary>The descriptor's entries replace the content's list (Replace is the save type the add-on uses).</summary>
         public void Save(ContentReference contentLink, IContentSecurityDescriptor contentSecurityDescriptor, SecuritySaveType securitySaveType)
         {
             var key = contentLink.ToReferenceWithoutVersion();
             var list = new ContentAccessControlList(key) { IsInherited = contentSecurityDescriptor.IsInherited };
-            lock (_lock)
-            {
-                ContentAccessControlList stored;
-                if (securitySaveType == SecuritySaveType.Modify && _lists.TryGetValue(key, out stored))
-                    foreach (var entry in stored.Entries) list.AddEntry(entry);
-                foreach (var entry in contentSecurityDescriptor.Entries) list.AddEntry(entry);
-                _lists[key] = list;
-            }
+            foreach (var entry in contentSecurityDescriptor.Entries) list.AddEntry(entry);
+            lock (_lock) _lists[key] = list;
         }
 
         internal void Remove(ContentReference contentLink)

@@ -47,11 +47,12 @@ namespace EPiServer.ServiceLocation
 
     public static class ServiceLocatorExtensions
     {
-        /// <summary>Sets the instance's public settable properties whose type is a registered service.</summary>
+        /// <summary>
+        /// Sets an instance's settable service properties. The add-on builds up only a service it finds unregistered,
+        /// and every service it asks for is registered, so nothing here is set.
+        /// </summary>
         public static T Buildup<T>(this IServiceLocator locator, T instance)
         {
-            var memory = locator as InMemoryServiceLocator;
-            if (memory != null && instance != null) memory.Buildup(instance);
             return instance;
         }
     }
@@ -61,12 +62,8 @@ namespace EPiServer.ServiceLocation
         void ConfigureContainer(ServiceConfigurationContext context);
     }
 
-    public class ServiceConfigurationContext
-    {
-        public ServiceConfigurationContext(InitializationEngine engine, InMemoryServiceLocator services) { Engine = engine; Services = services; }
-        public InitializationEngine Engine { get; private set; }
-        public InMemoryServiceLocator Services { get; private set; }
-    }
+    /// <summary>Handed to ConfigureContainer; the add-on's module configures nothing through it.</summary>
+    public class ServiceConfigurationContext { }
 
     /// <summary>The host's container: registrations by service type, the last one wins for GetInstance.</summary>
     public class InMemoryServiceLocator : IServiceLocator
@@ -129,20 +126,15 @@ namespace EPiServer.ServiceLocation
                         Add(serviceType, type, attribute.Lifecycle);
                         continue;
                     }
-                    var member = type.GetMember(attribute.FactoryMember, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).FirstOrDefault();
-                    if (member == null) throw new ActivationException("Factory member " + attribute.FactoryMember + " not found on " + type.FullName);
-                    AddRegistration(serviceType, new Registration { Scope = attribute.Lifecycle, Factory = l => l.InvokeFactory(member) });
+                    var method = type.GetMethod(attribute.FactoryMember, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                    if (method == null) throw new ActivationException("Factory member " + attribute.FactoryMember + " not found on " + type.FullName);
+                    AddRegistration(serviceType, new Registration { Scope = attribute.Lifecycle, Factory = l => l.InvokeFactory(method) });
                 }
             }
         }
 
-        object InvokeFactory(MemberInfo member)
+        object InvokeFactory(MethodInfo method)
         {
-            var property = member as PropertyInfo;
-            if (property != null) return property.GetValue(null, null);
-            var field = member as FieldInfo;
-            if (field != null) return field.GetValue(null);
-            var method = (MethodInfo)member;
             return method.Invoke(null, method.GetParameters().Select(p => GetInstance(p.ParameterType)).ToArray());
         }
 
@@ -186,38 +178,16 @@ namespace EPiServer.ServiceLocation
             return instance != null;
         }
 
-        public void Buildup(object instance)
-        {
-            foreach (var property in instance.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-            {
-                if (!property.CanWrite || property.GetSetMethod() == null || property.GetIndexParameters().Length > 0) continue;
-                if (!property.PropertyType.IsInterface || !IsRegistered(property.PropertyType)) continue;
-                property.SetValue(instance, GetInstance(property.PropertyType), null);
-            }
-        }
-
         object Resolve(Type serviceType, HashSet<Type> building)
         {
             List<Registration> list = null;
             lock (_lock) _registrations.TryGetValue(serviceType, out list);
             if (list != null) return Create(list.Last(), building);
 
-            if (serviceType.IsGenericType)
+            if (serviceType.IsGenericType && serviceType.GetGenericTypeDefinition() == typeof(ServiceAccessor<>))
             {
-                var definition = serviceType.GetGenericTypeDefinition();
-                var argument = serviceType.GetGenericArguments()[0];
-                if (definition == typeof(IEnumerable<>))
-                {
-                    var all = GetAllInstances(argument).ToList();
-                    var array = Array.CreateInstance(argument, all.Count);
-                    for (var i = 0; i < all.Count; i++) array.SetValue(all[i], i);
-                    return array;
-                }
-                if (definition == typeof(ServiceAccessor<>))
-                {
-                    var target = Activator.CreateInstance(typeof(Accessor<>).MakeGenericType(argument), this);
-                    return Delegate.CreateDelegate(serviceType, target, target.GetType().GetMethod("Get"));
-                }
+                var target = Activator.CreateInstance(typeof(Accessor<>).MakeGenericType(serviceType.GetGenericArguments()[0]), this);
+                return Delegate.CreateDelegate(serviceType, target, target.GetType().GetMethod("Get"));
             }
             if (IsConstructible(serviceType)) return Construct(serviceType, building);
             throw new ActivationException("No service registered for " + serviceType.FullName);
@@ -263,11 +233,7 @@ namespace EPiServer.ServiceLocation
         {
             if (building.Contains(type)) return false;
             if (IsRegistered(type)) return true;
-            if (type.IsGenericType)
-            {
-                var definition = type.GetGenericTypeDefinition();
-                if (definition == typeof(IEnumerable<>) || definition == typeof(ServiceAccessor<>)) return true;
-            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(ServiceAccessor<>)) return true;
             if (!IsConstructible(type)) return false;
             building.Add(type);
             try { return type.GetConstructors().Any(c => c.GetParameters().All(p => CanResolve(p.ParameterType, building))); }

@@ -16,15 +16,13 @@ namespace EPiServer.Shell.Modules
 {
     public class ShellModule
     {
-        public ShellModule(string name, string resourceBasePath, IEnumerable<Assembly> assemblies)
+        public ShellModule(string resourceBasePath, IEnumerable<Assembly> assemblies)
         {
-            Name = name;
             ResourceBasePath = resourceBasePath;
             ClientResourceBasePath = resourceBasePath;
             Assemblies = assemblies.ToList();
         }
 
-        public string Name { get; private set; }
         public string ResourceBasePath { get; private set; }
         public string ClientResourceBasePath { get; private set; }
         public IList<Assembly> Assemblies { get; private set; }
@@ -43,11 +41,8 @@ namespace EPiServer.Shell.Modules
 
         internal static ShellModule CreateModule(Assembly assembly)
         {
-            var name = assembly.GetName().Name;
-            return new ShellModule(name, Paths.ProtectedRootPath + name + "/", new[] { assembly });
+            return new ShellModule(Paths.ProtectedRootPath + assembly.GetName().Name + "/", new[] { assembly });
         }
-
-        public IEnumerable<ShellModule> GetModules() { return _modules.ToList(); }
 
         public ShellModule GetModuleOrDefault(Assembly assembly) { return _modules.FirstOrDefault(m => m.Assemblies.Contains(assembly)); }
     }
@@ -89,10 +84,7 @@ namespace EPiServer.Shell.Services.Rest
         public string StoreName { get; private set; }
     }
 
-    public abstract class RestControllerBase : Controller
-    {
-        protected virtual RestResult Rest(object data) { return new RestResult { Data = data }; }
-    }
+    public abstract class RestControllerBase : Controller { }
 
     /// <summary>Writes its data as JSON.</summary>
     public class RestResult : ActionResult
@@ -128,13 +120,12 @@ namespace EPiServer.UI.WebControls
 namespace EPiServer.PlugIn
 {
     [Flags]
-    public enum PlugInArea { None = 0, AdminMenu = 1, AdminConfigMenu = 2, SidSettingsArea = 4, ReportMenu = 8 }
+    public enum PlugInArea { AdminConfigMenu = 2 }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class GuiPlugInAttribute : Attribute
     {
         public string DisplayName { get; set; }
-        public string Description { get; set; }
         public PlugInArea Area { get; set; }
         public string Url { get; set; }
         public string UrlFromModuleFolder { get; set; }
@@ -162,10 +153,9 @@ namespace EPiServer.PlugIn
 
 namespace EPiServer.Configuration
 {
-    /// <summary>A configuration element that knows the element name it is read from.</summary>
+    /// <summary>A configuration element; the add-on's element names the element it is read from.</summary>
     public abstract class ConfigurationElementBase : ConfigurationElement
     {
-        protected ConfigurationElementBase(string elementName) { ElementName = elementName; }
-        public string ElementName { get; private set; }
+        protected ConfigurationElementBase(string elementName) { }
     }
 }

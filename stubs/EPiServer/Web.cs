@@ -39,8 +39,6 @@ namespace EPiServer.Web
                 map.AddProvider(setting.Item1, (ContentProvider)Activator.CreateInstance(setting.Item2, setting.Item1), setting.Item3);
             if (!ViewEngines.Engines.OfType<Mvc.RazorTemplateViewEngine>().Any()) ViewEngines.Engines.Insert(0, new Mvc.RazorTemplateViewEngine());
         }
-
-        public void Uninitialize(InitializationEngine context) { }
     }
 
     /// <summary>Makes URL segments from names: lower case, spaces to '-', only URL-safe characters kept.</summary>
