@@ -399,7 +399,7 @@ namespace SharePointStandIn
                     Url = item.Url,
                     Name = item.Name,
                     DiskPath = item.DiskPath,
-                    ItemCount = VisibleEntries(info).Count(),
+                    ItemCount = Site.VisibleEntries(info).Count(),
                     Created = item.Created,
                     Modified = item.Modified
                 };
@@ -418,13 +418,6 @@ namespace SharePointStandIn
             }
         }
 
-        private static IEnumerable<FileSystemInfo> VisibleEntries(DirectoryInfo dir)
-        {
-            return dir.Exists
-                ? dir.GetFileSystemInfos().Where(e => !Site.IsHiddenName(e.Name) && !(e is DirectoryInfo && e.Name.Equals("Forms", StringComparison.OrdinalIgnoreCase)))
-                : Enumerable.Empty<FileSystemInfo>();
-        }
-
         private FolderRef RootFolderOf(SiteList list)
         {
             var folder = new FolderRef
@@ -437,7 +430,7 @@ namespace SharePointStandIn
             {
                 var info = new DirectoryInfo(list.DiskPath);
                 folder.DiskPath = list.DiskPath;
-                folder.ItemCount = VisibleEntries(info).Count();
+                folder.ItemCount = Site.VisibleEntries(info).Count();
                 folder.Modified = Site.Trim(info.LastWriteTimeUtc);
             }
             else

@@ -81,8 +81,6 @@ namespace SharePointStandIn
         {
         }
 
-        public SharePointServerOptions Options => _options;
-
         /// <summary>The port listened on, once started.</summary>
         public int Port { get; private set; }
 

@@ -120,6 +120,14 @@ namespace SharePointStandIn
             return name.StartsWith(".", StringComparison.Ordinal) || name.StartsWith("_", StringComparison.Ordinal);
         }
 
+        /// <summary>A folder's files and subfolders that are items: no hidden names, no Forms folder.</summary>
+        internal static IEnumerable<FileSystemInfo> VisibleEntries(DirectoryInfo dir)
+        {
+            return dir.Exists
+                ? dir.GetFileSystemInfos().Where(e => !IsHiddenName(e.Name) && !(e is DirectoryInfo && e.Name.Equals("Forms", StringComparison.OrdinalIgnoreCase)))
+                : Enumerable.Empty<FileSystemInfo>();
+        }
+
         /// <summary>Server-relative form: a leading slash, no trailing slash (except the root "/").</summary>
         public static string NormalizeUrl(string url)
         {
@@ -236,9 +244,7 @@ namespace SharePointStandIn
 
         private void Walk(DirectoryInfo dir, string parentUrl, List<SiteItem> found, JObject itemSettings)
         {
-            var entries = dir.GetFileSystemInfos()
-                .Where(e => !Site.IsHiddenName(e.Name) && !(e is DirectoryInfo && e.Name.Equals("Forms", StringComparison.OrdinalIgnoreCase)))
-                .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase);
+            var entries = Site.VisibleEntries(dir).OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase);
             foreach (var entry in entries)
             {
                 var url = (parentUrl.Length == 0 ? RootUrl : parentUrl) + "/" + entry.Name;
