@@ -47,9 +47,11 @@ namespace EPiServer.ConnectForSharePoint
                             {
                                 using (var fs = new FileStream(defaultImagePhysicalPath, FileMode.Open, FileAccess.Read))
                                 {
-                                    _defaultThumbnailData = new byte[fs.Length];
-                                    // A single Read is assumed to fill the whole buffer.
-                                    fs.Read(_defaultThumbnailData, 0, (int)fs.Length);
+                                    var data = new byte[fs.Length];
+                                    // A single Read is assumed to fill the whole buffer; the field
+                                    // is set only once it is read, for the unlocked check above.
+                                    fs.Read(data, 0, (int)fs.Length);
+                                    _defaultThumbnailData = data;
                                 }
                             }
                         }
@@ -309,9 +311,11 @@ namespace EPiServer.ConnectForSharePoint
 
             // The image is scaled to a 48 by 48 area by the image service.
             IEnumerable<ImageOperation> operations = new List<ImageOperation> { new ImageOperation(ImageEditorCommand.ThumbnailByArea, 48, 48) };
-            var client = new ImageLibrary.ImageServiceClient("ImageServiceClientEndPoint");
-            var content = client.RenderImage(data, operations, EPiServer.Web.MimeMapping.GetMimeMapping(itemFileName), 1.0f, 50);
-            return new MemoryStream(content);
+            using (var client = new ImageLibrary.ImageServiceClient("ImageServiceClientEndPoint"))
+            {
+                var content = client.RenderImage(data, operations, EPiServer.Web.MimeMapping.GetMimeMapping(itemFileName), 1.0f, 50);
+                return new MemoryStream(content);
+            }
         }
 
         private string GetSharePointThumbnailUrl(string imageUrl)
@@ -334,7 +338,12 @@ namespace EPiServer.ConnectForSharePoint
                 return imageUrl;
             }
 
-            // A file name without '.' makes Substring throw here.
+            // A file name without '.' has no thumbnail form and is returned as given.
+            if (fileName.LastIndexOf('.') < 0)
+            {
+                return imageUrl;
+            }
+
             var nameWithoutExtension = fileName.Substring(0, fileName.LastIndexOf('.'));
             
             var extensionIndex = fileName.LastIndexOf('.') + 1;
@@ -342,9 +351,8 @@ namespace EPiServer.ConnectForSharePoint
 
             // Server thumbnail path: for example, "/lib/pic.png" becomes "/lib/_t/pic_png.jpg".
             imageUrl = imageUrl.Insert(imageUrl.LastIndexOf('/'), "/_t");
-            // Replace changes every occurrence of the file name in the URL, including any in
-            // folder names.
-            imageUrl = imageUrl.Replace(fileName, string.Join(string.Empty,new string[]{  nameWithoutExtension , "_", extension, ".jpg"}));
+            // Only the last segment, the file name, is replaced; folder names stay as they are.
+            imageUrl = imageUrl.Remove(imageUrl.LastIndexOf('/') + 1) + string.Join(string.Empty,new string[]{  nameWithoutExtension , "_", extension, ".jpg"});
             return imageUrl;
         }
 

@@ -107,6 +107,11 @@ namespace EPiServer.ConnectForSharePoint.Tests
             Assert.Equal(file.ContentLink, _repository.Save((IContent)file.CreateWritableClone(), SaveAction.Publish));
             var draft = _repository.GetDefault<ContentFolder>(sub.ContentLink);
             Assert.Equal(sub.ContentLink, draft.ParentLink);
+
+            // Once the file is gone from SharePoint, reading it drops its mapping; saving the item still answers its link.
+            File.Delete(Path.Combine(_site.Folder, "Docs/Sub/b.txt"));
+            Assert.Empty(Read(file.BinaryData));
+            Assert.Equal(file.ContentLink, _repository.Save((IContent)file.CreateWritableClone(), SaveAction.Publish));
         }
 
         [Fact]

@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
+using EPiServer.ConnectForSharePoint.Helpers;
 using EPiServer.ConnectForSharePoint.Models;
+using EPiServer.ConnectForSharePoint.Rest.Requests;
 using EPiServer.ConnectForSharePoint.SPServices;
 using EPiServer.ConnectForSharePoint.SPServices.REST;
 using Xunit;
@@ -91,6 +97,33 @@ namespace EPiServer.ConnectForSharePoint.Tests
 
             _site.Use(appOnly: true);
             Assert.Equal("Docs", List(1, "Docs").Title);
+        }
+
+        [Fact]
+        public void TokensAndDigestsAreFetchedAgainWhenTheirTimeIsUpHoweverOftenTheyAreRead()
+        {
+            // Cached for a second: a token lives 6 seconds less 5, a digest 301 less 300.
+            _site.Server.TokenLifetimeSeconds = 6;
+            _site.Server.FormDigestTimeoutSeconds = 301;
+            var settings = _site.Use(appOnly: true);
+            var service = new ListsViewsService();
+            var headers = new NameValueCollection();
+            var tokens = new HashSet<string>();
+            var digests = new HashSet<string>();
+
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(2.5); Thread.Sleep(250))
+            {
+                tokens.Add(SharePointHelper.GetOAuthResponse(settings).AccessToken);
+                service.SendRequest(new RestJsonRequest("/_api/contextinfo", "POST"), null, headers, true);
+                digests.Add(headers["X-RequestDigest"]);
+            }
+
+            Assert.True(tokens.Count > 1);
+            Assert.True(digests.Count > 1);
+
+            // Each retry of a failing request sends one digest, not one more.
+            Assert.Throws<WebException>(() => service.SendRequestWithRetry(new RestJsonRequest("/_api/web/lists(guid'" + Guid.NewGuid() + "')"), null, headers, true));
+            Assert.Single(headers.GetValues("X-RequestDigest"));
         }
 
         [Fact]

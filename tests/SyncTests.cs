@@ -40,8 +40,10 @@ namespace EPiServer.ConnectForSharePoint.Tests
                 .Write("Docs/Sub/b.txt", "hello")
                 .Write("Docs/Sub/Deep/c.pdf", "pdf")
                 .Write("Docs/Old/o.txt", "old")
+                .Write("Docs/Old/Old", "named as its folder")
                 .Write("News.json", News(@"{""Title"":""Two"",""Modified"":""2020-01-02T00:00:00Z""},{""Title"":""Three"",""Modified"":""2020-01-03T00:00:00Z""}"))
-                .Write("_site.json", @"{""Lists"":{""News"":{""Views"":[{""Title"":""All Items"",""RowLimit"":2}]}}}");
+                .Write("_site.json", @"{""Lists"":{""News"":{""Views"":[{""Title"":""All Items"",""RowLimit"":2,
+                    ""Where"":""<Eq><FieldRef Name=\""FSObjType\"" /><Value Type=\""Integer\"">0</Value></Eq>""}]}}}");
             _settings = _site.Use();
             _entryPoint = Host.NewFolder(ContentReference.GlobalBlockFolder, "Sync " + Guid.NewGuid().ToString("N"));
             var service = new ListsViewsService();
@@ -113,14 +115,15 @@ namespace EPiServer.ConnectForSharePoint.Tests
 
         private const string FirstTree =
             "Docs - All Documents ContentFolder\n a.png SharepointImageFile png-1\n clip.mp4 SharepointVideoFile video\n" +
-            " Old ContentFolder\n  o.txt SharepointGenericMedia old\n Sub ContentFolder\n  b.txt SharepointGenericMedia hello\n" +
+            " Old ContentFolder\n  o.txt SharepointGenericMedia old\n  Old SharepointGenericMedia named as its folder\n Sub ContentFolder\n  b.txt SharepointGenericMedia hello\n" +
             "  Deep ContentFolder\n   c.pdf SharepointGenericMedia pdf\n" +
             "News - All Items ContentFolder\n One SharePointBlockData One\n Three SharePointBlockData Three\n Two SharePointBlockData Two\n";
 
         [Fact]
         public void FirstSyncMirrorsTheViewsAndALaterSyncAppliesTheSitesChanges()
         {
-            // First run: folders "List - View", subfolders, media by extension with bytes, list items over two pages.
+            // First run: folders "List - View", subfolders, media by extension with bytes, list items over two pages
+            // (each item's JSON read through the view, whose own filter is kept).
             Sync(FirstTree);
             var png = Find<SharepointImageFile>("a.png");
             var docs = new ListsViewsService().GetLists(1).Single();

@@ -79,6 +79,11 @@ namespace EPiServer.ConnectForSharePoint.Configuration
                             // The result is null when the file has no "sharePoint" section, and a
                             // null is not cached, so the next read tries the file again.
                             _settings = fileConfig.GetSection("sharePoint") as SharePointSection;
+                            // The temporary copy is read by now, so it is removed.
+                            if (!(file is VirtualFileEx))
+                            {
+                                File.Delete(fileName);
+                            }
                         }
                     }
                 }

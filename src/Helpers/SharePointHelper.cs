@@ -212,10 +212,10 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                     throw exception;
                 }
 
-                // Sliding expiry: each read within 3600 seconds keeps the entry alive, so the
-                // cookies are not refreshed while the container stays in use. Reading the entry
-                // back returns the instance held by the cache.
-                CacheManager.Insert(CookieContainerCacheKey, latestCookies, new CacheEvictionPolicy(TimeSpan.FromSeconds(DefaultCookieContainerCacheSeconds), CacheTimeoutType.Sliding));
+                // Absolute expiry: the cookies are fetched again 3600 seconds after sign-in, even
+                // while the container stays in use. Reading the entry back returns the instance
+                // held by the cache.
+                CacheManager.Insert(CookieContainerCacheKey, latestCookies, new CacheEvictionPolicy(TimeSpan.FromSeconds(DefaultCookieContainerCacheSeconds), CacheTimeoutType.Absolute));
                 cookieContainer = CacheManager.Get(CookieContainerCacheKey) as CookieContainer;
             }
 
@@ -305,9 +305,9 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                     // negative span.
                     var Expiration = Convert.ToInt32(SP.ExpiresIn) - 5;
 
-                    // The expiry is sliding, so repeated reads can keep the entry beyond the
-                    // token's real expiry.
-                    CacheManager.Insert(AccessTokenCacheKey, SP, new CacheEvictionPolicy(TimeSpan.FromSeconds(Expiration), CacheTimeoutType.Sliding));
+                    // The expiry is absolute, so reads do not keep the entry beyond the token's
+                    // real expiry.
+                    CacheManager.Insert(AccessTokenCacheKey, SP, new CacheEvictionPolicy(TimeSpan.FromSeconds(Expiration), CacheTimeoutType.Absolute));
                 }
             }
 

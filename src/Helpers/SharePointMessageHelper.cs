@@ -77,18 +77,21 @@ namespace EPiServer.ConnectForSharePoint.Helpers
         public void BeginProcessing(string listids, IEnumerable<SPList> splists)
         {
             // Only one run at a time: a call made while the thread is alive is ignored, and its
-            // list ids and lists are dropped.
-            if (_processingThread == null || !_processingThread.IsAlive)
+            // list ids and lists are dropped. The lock keeps two calls from both starting one.
+            lock (_lock)
             {
-                 // Stored in statics because process takes no arguments; a later call overwrites
-                 // them only after the previous thread has ended.
-                 _listids = listids;
-                 _splists = splists;
+                if (_processingThread == null || !_processingThread.IsAlive)
+                {
+                     // Stored in statics because process takes no arguments; a later call overwrites
+                     // them only after the previous thread has ended.
+                     _listids = listids;
+                     _splists = splists;
 
-                _processingThread = new Thread(new ThreadStart(process));
-                _processingResult = true;
-                _processingException = null;
-                _processingThread.Start();
+                    _processingThread = new Thread(new ThreadStart(process));
+                    _processingResult = true;
+                    _processingException = null;
+                    _processingThread.Start();
+                }
             }
         }
 
@@ -265,10 +268,8 @@ namespace EPiServer.ConnectForSharePoint.Helpers
                 } else if (item.File != null)
                 {
                     // Cuts "/name" off the end of the file URL. For example, "/sites/a/Docs/x.pdf"
-                    // with name "x.pdf" gives "/sites/a/Docs". IndexOf finds the first occurrence
-                    // of the name, so a folder segment containing the same text cuts the URL
-                    // earlier.
-                    string tempLocation = item.File.ServerRelativeUrl.Remove(item.File.ServerRelativeUrl.IndexOf(item.File.Name) - 1);
+                    // with name "x.pdf" gives "/sites/a/Docs".
+                    string tempLocation = item.File.ServerRelativeUrl.Remove(item.File.ServerRelativeUrl.LastIndexOf('/'));
                     SPListItem lastspfolder = _SPFolders.FirstOrDefault(x => x.Folder.ServerRelativeUrl == tempLocation);
 
                     // once a parent is found then the ParentFolderSharePointGuid property is

@@ -124,8 +124,8 @@ namespace EPiServer.ConnectForSharePoint.Helpers
             if (_validCharactersLookup != null)
                 return _validCharactersLookup;
 
-            // The table has ushort.MaxValue entries, 65535, so valid indexes run from 0 to 65534.
-            var result = new bool[ushort.MaxValue];
+            // The table has one entry for each char, 0 to 65535.
+            var result = new bool[ushort.MaxValue + 1];
             for (char character = '0'; character <= '9'; character++)
             {
                 result[character] = true;

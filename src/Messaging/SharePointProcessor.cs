@@ -151,7 +151,8 @@ namespace EPiServer.ConnectForSharePoint.Messaging
             {
                 var folderFinder = new FolderData();
                 var parentFolder = folderFinder.GetFolder(item.ParentFolderSharePointGuid);
-                parentFolderRef = new ContentReference(parentFolder.RefId);
+                // RefId -1 means the parent has no stored mapping, so there is no parent.
+                parentFolderRef = parentFolder.RefId != -1 ? new ContentReference(parentFolder.RefId) : null;
             }
 
             // Checks the parent after building a reference from a folder lookup.
@@ -332,7 +333,7 @@ namespace EPiServer.ConnectForSharePoint.Messaging
                         Stream fileStream;
                         Framework.Blobs.Blob blob;
 
-                        // Failures while writing the blob or saving are swallowed without logging.
+                        // Failures while writing the blob or saving are logged, as when adding.
                         try
                         {
                             fileStream = _helper.GetDocumentStream(item);
@@ -340,15 +341,17 @@ namespace EPiServer.ConnectForSharePoint.Messaging
                             blob.Write(fileStream);
                             newMedia.BinaryData = blob;
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            _logger.Error("Failed to update blob", ex);
                         }
                         try
                         {
                             repo.Save(newMedia, EPiServer.DataAccess.SaveAction.Publish, AccessLevel.FullAccess);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            _logger.Error("Failed to save to cms", ex);
                         }
                     }
                     else

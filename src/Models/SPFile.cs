@@ -18,7 +18,7 @@ namespace EPiServer.ConnectForSharePoint.Models
 
         public bool Exists { get; set; }
 
-        public int Length { get; set; }
+        public long Length { get; set; }
 
         public int Level { get; set; }
 

@@ -20,7 +20,8 @@ namespace EPiServer.ConnectForSharePoint.Processor
     public class MetaDataProcessor : IMetaDataProcessor
     {
         /// <summary>
-        /// Guards the check of the thread state and the queue count in IsRunning.
+        /// Guards the check of the thread state in BeginProcessing, and of the thread state and
+        /// the queue count in IsRunning.
         /// </summary>
         private static readonly object _lock = new object();
         private ILogger _logger;
@@ -73,15 +74,18 @@ namespace EPiServer.ConnectForSharePoint.Processor
         /// </summary>
         public void BeginProcessing(string listids, IEnumerable<SPList> splists)
         {
-            if (_processingThread == null || !_processingThread.IsAlive)
+            lock (_lock)
             {
-                _listids = listids;
-                _splists = splists;
-                _processingThread = new Thread(Process);
-                _processingResult = true;
-                _processingException = null;
-                _stopSignaled = false;
-                _processingThread.Start();
+                if (_processingThread == null || !_processingThread.IsAlive)
+                {
+                    _listids = listids;
+                    _splists = splists;
+                    _processingThread = new Thread(Process);
+                    _processingResult = true;
+                    _processingException = null;
+                    _stopSignaled = false;
+                    _processingThread.Start();
+                }
             }
         }
 
@@ -249,8 +253,8 @@ namespace EPiServer.ConnectForSharePoint.Processor
                 }
                 else if (item.File != null)
                 {
-                    //the document's ServerRelativeUrl contains FileName, we have to remove it to obtain folder url
-                    var folderUrl = item.File.ServerRelativeUrl.Remove(item.File.ServerRelativeUrl.IndexOf(item.File.Name) - 1);
+                    //the document's ServerRelativeUrl ends with "/" and its FileName, we have to remove them to obtain folder url
+                    var folderUrl = item.File.ServerRelativeUrl.Remove(item.File.ServerRelativeUrl.LastIndexOf('/'));
                     var parentFolder = _SPFolders.FirstOrDefault(x => x.Folder.ServerRelativeUrl == folderUrl);
                     if (parentFolder != null)
                     {

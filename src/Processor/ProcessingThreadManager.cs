@@ -64,7 +64,9 @@ namespace EPiServer.ConnectForSharePoint.Processor
                         {
                             // WaitAny returns the index into the array copied from this list,
                             // which matches the list as long as the lock holds, so the finished
-                            // item's event is the one dropped.
+                            // item's event is the one dropped, and disposed: its worker has
+                            // already set it.
+                            this.resetEventList[index].Dispose();
                             this.resetEventList.Remove(this.resetEventList[index]);
                             this.AddWorkerToQueue(processor, message);
                         }

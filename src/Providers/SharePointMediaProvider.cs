@@ -157,10 +157,10 @@ namespace EPiServer.ConnectForSharePoint.Providers
         public override ContentReference Save(IContent content, SaveAction action)
         {
             // Saving stores nothing; it rebuilds the item from the mapping and returns its link,
-            // which is null-dereferenced if the link is no longer mapped.
+            // or the saved item's own link when the link is no longer mapped.
             _logger.Information("SharePointMediaProvider Save - contentLink: {0}", content.ContentLink);
 
-            return LoadOrBuildContent(content.ContentLink, null).ContentLink;
+            return (LoadOrBuildContent(content.ContentLink, null) ?? content).ContentLink;
         }
 
         public override IContent GetDefaultContent(IContent parentContent, int contentTypeID, ILanguageSelector languageSelector)

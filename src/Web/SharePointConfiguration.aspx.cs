@@ -386,7 +386,7 @@ namespace EPiServer.ConnectForSharePoint.Web
 
             List<string> checkedIds = new List<string>();
             var arrData = hdnSelectedViews.Value.TrimEnd(',');
-            checkedIds = arrData.Split(',').ToList();
+            checkedIds = arrData.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             // if there is no saved ID existing in SharePoint
             if (!IsAnyMatchedId(checkedIds, mediaLists2))

@@ -416,7 +416,7 @@ namespace EPiServer.Framework.Cache
 {
     using System.Collections.Generic;
 
-    public enum CacheTimeoutType { Undefined, Sliding }
+    public enum CacheTimeoutType { Undefined, Sliding, Absolute }
 
     public class CacheEvictionPolicy
     {

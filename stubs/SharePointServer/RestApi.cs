@@ -51,9 +51,11 @@ namespace SharePointStandIn
         private readonly string _method;
         private readonly List<KeyValuePair<string, string>> _query;
         private readonly string _body;
+        private readonly int _formDigestTimeoutSeconds;
 
-        public RestApi(Site site, string baseUrl, string method, List<KeyValuePair<string, string>> query, string body)
+        public RestApi(Site site, string baseUrl, string method, List<KeyValuePair<string, string>> query, string body, int formDigestTimeoutSeconds)
         {
+            _formDigestTimeoutSeconds = formDigestTimeoutSeconds;
             _site = site;
             _baseUrl = baseUrl;
             _method = method;
@@ -189,7 +191,7 @@ namespace SharePointStandIn
                 ["GetContextWebInformation"] = new JObject
                 {
                     ["__metadata"] = new JObject { ["type"] = "SP.ContextWebInformation" },
-                    ["FormDigestTimeoutSeconds"] = 1800,
+                    ["FormDigestTimeoutSeconds"] = _formDigestTimeoutSeconds,
                     ["FormDigestValue"] = value,
                     ["LibraryVersion"] = "16.0.0.0",
                     ["SiteFullUrl"] = _baseUrl,

@@ -52,7 +52,6 @@ namespace SharePointStandIn
         public const string SignInPath = "/_signin";
         public const string FedAuthCookie = "FedAuth";
         private const string SharePointPrincipal = "00000003-0000-0ff1-ce00-000000000000";
-        private const int TokenLifetimeSeconds = 3600;
         private static readonly TimeSpan CookieLifetime = TimeSpan.FromHours(12);
 
         private readonly SharePointServerOptions _options;
@@ -80,6 +79,12 @@ namespace SharePointStandIn
             })
         {
         }
+
+        /// <summary>How long an app-only token lasts, in seconds; SharePoint's 3600 unless set.</summary>
+        public int TokenLifetimeSeconds { get; set; } = 3600;
+
+        /// <summary>How long a form digest lasts, in seconds, as contextinfo tells; SharePoint's 1800 unless set.</summary>
+        public int FormDigestTimeoutSeconds { get; set; } = 1800;
 
         /// <summary>The port listened on, once started.</summary>
         public int Port { get; private set; }
@@ -249,7 +254,7 @@ namespace SharePointStandIn
             if (api < 0 || path.Substring(0, api).Trim('/').Length != 0)
                 throw new HttpError(404, "-1, System.IO.FileNotFoundException", "The resource " + path + " was not found.");
 
-            var reply = new RestApi(site, baseUrl, request.HttpMethod, query, body).Handle(path.Substring(api + 6));
+            var reply = new RestApi(site, baseUrl, request.HttpMethod, query, body, FormDigestTimeoutSeconds).Handle(path.Substring(api + 6));
             if (reply.Bytes != null)
             {
                 response.StatusCode = reply.Status;

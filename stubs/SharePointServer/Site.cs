@@ -410,6 +410,7 @@ namespace SharePointStandIn
             Id = Guid.TryParse((string)settings["Id"], out var id) ? id : Site.MakeGuid(list.Site.Seed, "view", list.Name, Title);
             Hidden = (bool?)settings["Hidden"] ?? false;
             RowLimit = (int?)settings["RowLimit"] ?? 30;
+            Where = (string)settings["Where"];
         }
 
         public SiteList List { get; }
@@ -417,11 +418,13 @@ namespace SharePointStandIn
         public string Title { get; }
         public bool Hidden { get; }
         public int RowLimit { get; }
+        /// <summary>The view's filter, the CAML inside its Where element; null for none.</summary>
+        public string Where { get; }
 
-        /// <summary>The view's CAML, as SharePoint gives it in ListViewXml: libraries by name, lists by ID.</summary>
+        /// <summary>The view's CAML, as SharePoint gives it in ListViewXml: its filter, libraries by name, lists by ID.</summary>
         public string ListViewXml =>
-            string.Format("<View Name=\"{{{0}}}\"><Query><OrderBy><FieldRef Name=\"{1}\" /></OrderBy></Query><RowLimit Paged=\"TRUE\">{2}</RowLimit></View>",
-                Id.ToString().ToUpperInvariant(), List.IsLibrary ? "FileLeafRef" : "ID", RowLimit);
+            string.Format("<View Name=\"{{{0}}}\"><Query>{3}<OrderBy><FieldRef Name=\"{1}\" /></OrderBy></Query><RowLimit Paged=\"TRUE\">{2}</RowLimit></View>",
+                Id.ToString().ToUpperInvariant(), List.IsLibrary ? "FileLeafRef" : "ID", RowLimit, Where == null ? string.Empty : "<Where>" + Where + "</Where>");
     }
 
     internal sealed class SiteField

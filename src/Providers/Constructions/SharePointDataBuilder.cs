@@ -31,10 +31,9 @@ namespace EPiServer.ConnectForSharePoint.Providers.Constructions
         public virtual SharePointBlob CreateSharePointBlob(MediaData mediaData, IModelWrapper modelWrapper)
         {
             var file = modelWrapper.ListItem.File;
-            var uriString = String.Format("{0}/{1}", mediaData.BinaryDataContainer, file.Name);
-            // Every occurrence of "default" in the URI is replaced by "sharepoint", so the blob is
-            // created under the SharePoint blob provider.
-            uriString = uriString.Replace("default", "sharepoint");
+            // Every occurrence of "default" in the container is replaced by "sharepoint", so the
+            // blob is created under the SharePoint blob provider; the file name is kept as it is.
+            var uriString = String.Format("{0}/{1}", mediaData.BinaryDataContainer.ToString().Replace("default", "sharepoint"), file.Name);
             // The extension is taken from the file name, for example ".docx" for "Plan.docx".
             var sharepointBlob = BlobFactory.Instance.GetProvider(new Uri("epi.fx.blob://sharepoint/")).CreateBlob(new Uri(uriString), new FileInfo(file.Name).Extension) as SharePointBlob;
             sharepointBlob.FileItem = modelWrapper.ListItem;

@@ -23,9 +23,9 @@ namespace EPiServer.ConnectForSharePoint.Rest.Models
             public bool Exists { get; set; }
             public bool IrmEnabled { get; set; }
             /// <summary>
-            /// An int, so a file length above int.MaxValue cannot be represented here.
+            /// A long, so a file length above int.MaxValue fits too.
             /// </summary>
-            public int Length { get; set; }
+            public long Length { get; set; }
             public int Level { get; set; }
             public int MajorVersion { get; set; }
             public int MinorVersion { get; set; }

@@ -225,9 +225,11 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
             reader.Read(data, 0, (int)reader.Length);
 
             IEnumerable<ImageOperation> operations = new List<ImageOperation> { new ImageOperation(ImageEditorCommand.ThumbnailByArea, 48, 48) };
-            var client = new ImageServiceClient("ImageServiceClientEndPoint");
-            var content = client.RenderImage(data, operations, System.Web.MimeMapping.GetMimeMapping(itemFileName), 1.0f, 50);
-            return new MemoryStream(content);
+            using (var client = new ImageServiceClient("ImageServiceClientEndPoint"))
+            {
+                var content = client.RenderImage(data, operations, System.Web.MimeMapping.GetMimeMapping(itemFileName), 1.0f, 50);
+                return new MemoryStream(content);
+            }
         }
 
         /// <summary>
@@ -287,10 +289,15 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
 
             string itemViewXMLWithIDFilter;
 
-            // A view with a <Query> element gets the ID filter inserted right after the opening
-            // tag; one with only a self-closing <Query /> has it replaced by a full element. If
-            // neither form appears, no filter is added.
-            if (itemViewXML.Contains("<Query>") == true)
+            // A view whose Query has its own Where keeps it, joined to the ID filter with And.
+            // Otherwise a view with a <Query> element gets the ID filter inserted right after the
+            // opening tag; one with only a self-closing <Query /> has it replaced by a full
+            // element. If neither form appears, no filter is added.
+            if (itemViewXML.Contains("<Where>"))
+            {
+                itemViewXMLWithIDFilter = itemViewXML.Replace("<Where>", "<Where><And><Eq><FieldRef Name=\"ID\"/><Value Type =\"Lookup\">" + item.Id + "</Value></Eq>").Replace("</Where>", "</And></Where>");
+            }
+            else if (itemViewXML.Contains("<Query>") == true)
             {
                 itemViewXMLWithIDFilter = (itemViewXML.Replace("<Query>", "<Query><Where><Eq><FieldRef Name=\"ID\"/><Value Type =\"Lookup\">" + item.Id + "</Value></Eq></Where>"));
             } else

@@ -165,8 +165,11 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
             // Adds a filter on content types starting with 0x0120, the folder content type, so
             // only folder items are returned. This only takes effect if the view XML contains a
             // literal "<Query>" tag; a view with an empty or absent Query element is sent
-            // unfiltered.
-            string strContent = content.ToString().Replace("<Query>", "<Query><Where><BeginsWith><FieldRef Name=\"ContentTypeId\"/><Value Type =\"ContentTypeId\">0x0120</Value></BeginsWith></Where>");
+            // unfiltered. A view's own Where is kept, joined to the filter with And.
+            string strContent = content.ToString();
+            strContent = strContent.Contains("<Where>")
+                ? strContent.Replace("<Where>", "<Where><And><BeginsWith><FieldRef Name=\"ContentTypeId\"/><Value Type =\"ContentTypeId\">0x0120</Value></BeginsWith>").Replace("</Where>", "</And></Where>")
+                : strContent.Replace("<Query>", "<Query><Where><BeginsWith><FieldRef Name=\"ContentTypeId\"/><Value Type =\"ContentTypeId\">0x0120</Value></BeginsWith></Where>");
             // RecursiveAll scope makes the query descend into subfolders, so folders at every
             // depth below the root folder are returned. It relies on the view XML starting with
             // "<View " followed by a space.

@@ -123,11 +123,12 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
                 requestInfo.RequestMethod == "GET")
             {
                 // The digest is only added for POST or GET when the flag is set. A null header
-                // collection is replaced with a new one, and a non-null one is changed in place.
+                // collection is replaced with a new one, and a non-null one is changed in place;
+                // the indexer replaces a digest a previous attempt left in it.
                 if (addDigestIfPOST)
                 {
                     headers = headers ?? new NameValueCollection();
-                    headers.Add("X-RequestDigest", GetDigestValue(false));
+                    headers["X-RequestDigest"] = GetDigestValue(false);
                 }
             }
 
@@ -227,11 +228,12 @@ namespace EPiServer.ConnectForSharePoint.SPServices.REST
                 {
                     _logger.Debug("Update cache for FormDigestValue, value: {0}", response.FormDigestValue);
 
-                    // Uses sliding expiry, so each cache read pushes the expiry back again.
+                    // Uses absolute expiry, so the digest is fetched again before the server's
+                    // timeout however often it is read.
                     CacheManager.Insert(Helpers.SharePointHelper.FormDigestValueCacheKey, response.FormDigestValue,
                         new Framework.Cache.CacheEvictionPolicy(
                             TimeSpan.FromSeconds(response.FormDigestTimeoutSeconds - FormDigestTimeoutSecondsOffset),
-                            Framework.Cache.CacheTimeoutType.Sliding));
+                            Framework.Cache.CacheTimeoutType.Absolute));
 
                     // The value returned is the one read back from the cache, not the one taken
                     // from the response.
