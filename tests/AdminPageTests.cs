@@ -161,8 +161,7 @@ namespace EPiServer.ConnectForSharePoint.Tests
                     lock (held) held.ForEach(c => c.Close());
                 }
 
-                var ending = Stopwatch.StartNew();
-                while (processor.IsRunning() && ending.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
+                WaitFor(() => !processor.IsRunning());
                 Assert.Equal("0", SharePointConfiguration.QueueCount);
             }
         }
